@@ -1,0 +1,7 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
+
+public class MobileDisableAutoSwitchControls : MonoBehaviour
+{
+}
