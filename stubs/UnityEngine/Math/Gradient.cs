@@ -1,0 +1,92 @@
+// Plain stand-in for UnityEngine's Gradient, GradientColorKey and GradientAlphaKey (not the real Unity engine).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    [Serializable]
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    [Serializable]
+    public class Gradient
+    {
+        GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public GradientColorKey[] colorKeys
+        {
+            get { return (GradientColorKey[])m_ColorKeys.Clone(); }
+            set
+            {
+                m_ColorKeys = value == null ? new GradientColorKey[0] : (GradientColorKey[])value.Clone();
+                Array.Sort(m_ColorKeys, (p, q) => p.time.CompareTo(q.time));
+            }
+        }
+
+        public GradientAlphaKey[] alphaKeys
+        {
+            get { return (GradientAlphaKey[])m_AlphaKeys.Clone(); }
+            set
+            {
+                m_AlphaKeys = value == null ? new GradientAlphaKey[0] : (GradientAlphaKey[])value.Clone();
+                Array.Sort(m_AlphaKeys, (p, q) => p.time.CompareTo(q.time));
+            }
+        }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            int n = m_ColorKeys.Length;
+            if (n > 0)
+            {
+                if (time <= m_ColorKeys[0].time) c = m_ColorKeys[0].color;
+                else if (time >= m_ColorKeys[n - 1].time) c = m_ColorKeys[n - 1].color;
+                else
+                {
+                    int i = 0;
+                    while (time > m_ColorKeys[i + 1].time) i++;
+                    GradientColorKey k0 = m_ColorKeys[i], k1 = m_ColorKeys[i + 1];
+                    float span = k1.time - k0.time;
+                    c = Color.Lerp(k0.color, k1.color, span > 0f ? (time - k0.time) / span : 1f);
+                }
+            }
+            float a = 1f;
+            int m = m_AlphaKeys.Length;
+            if (m > 0)
+            {
+                if (time <= m_AlphaKeys[0].time) a = m_AlphaKeys[0].alpha;
+                else if (time >= m_AlphaKeys[m - 1].time) a = m_AlphaKeys[m - 1].alpha;
+                else
+                {
+                    int i = 0;
+                    while (time > m_AlphaKeys[i + 1].time) i++;
+                    GradientAlphaKey k0 = m_AlphaKeys[i], k1 = m_AlphaKeys[i + 1];
+                    float span = k1.time - k0.time;
+                    a = Mathf.LerpUnclamped(k0.alpha, k1.alpha, span > 0f ? (time - k0.time) / span : 1f);
+                }
+            }
+            c.a = a;
+            return c;
+        }
+    }
+}
