@@ -98,9 +98,38 @@ static partial class Scenes
         menu.OnStartRequested.AddListener(() => SceneTransitionManager.Instance.LoadSceneWithTransition("Game"));
     }
 
-    // The Game scene: each part of the game joined the way its comments describe, one object each.
+    // The Game scene: the ground, the player and the main camera, then each part of the game
+    // joined the way its comments describe, one object each (one file per area).
+    internal static GameObject player, mainCamera, ground;
+
     public static void Game()
     {
-        Obj("GameRoot");
+        ground = Obj("Ground", null, new Vector3(0f, -0.5f, 0f));
+        Add<BoxCollider>(ground, ("size", new Vector3(200f, 1f, 200f)));
+        player = Obj("Player");
+        player.tag = "Player";
+        Add<CharacterController>(player, ("center", new Vector3(0f, 1f, 0f)));
+        var cameraRoot = Obj("PlayerCameraRoot", player.transform, new Vector3(0f, 1.4f, 0f));
+        Add<StarterAssets.ThirdPersonController>(player, ("CinemachineCameraTarget", cameraRoot));
+        Add<UnityEngine.InputSystem.PlayerInput>(player);
+        mainCamera = Obj("Main Camera", null, new Vector3(0f, 2f, -4f));
+        mainCamera.tag = "MainCamera";
+        Add<Camera>(mainCamera);
+
+        JoinAmbient();
+        JoinEncounters();
+        JoinTrauma();
+        JoinCamera();
+        JoinInteraction();
+        JoinProgression();
+        JoinInspection();
     }
+
+    static partial void JoinAmbient();
+    static partial void JoinEncounters();
+    static partial void JoinTrauma();
+    static partial void JoinCamera();
+    static partial void JoinInteraction();
+    static partial void JoinProgression();
+    static partial void JoinInspection();
 }

@@ -98,9 +98,16 @@ namespace UnityEngine
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
             => Engine.FindObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Engine.FindObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().ToArray();
+    }
+
+    public class UnityException : Exception
+    {
+        public UnityException(string message) : base(message) { }
     }
 
     public class ScriptableObject : Object
