@@ -129,11 +129,11 @@ public class CameraTests : World
     [Fact]
     public void J37_pullback_blends_out_tilts_and_returns_to_the_baseline()
     {
-        CameraPullbackTrigger box = null;
         Host.Build(() =>
         {
             Rig();
-            box = Box<CameraPullbackTrigger>(6f, 2f, ("adjustFov", true), ("adjustDutch", true),
+            Box<CameraPullbackTrigger>(6f, 2f, ("adjustFov", true), ("adjustDutch", true),
+                ("adjustAimLocalPosition", true), ("aimLocalPositionOffset", Vector3.up),
                 ("onPullbackStarted", Log("started")), ("onPullbackFinished", Log("finished")),
                 ("onReturnStarted", Log("return")), ("onReturnFinished", Log("returned")));
         });
@@ -147,6 +147,7 @@ public class CameraTests : World
         Near(BaseOffset + new Vector3(0f, 6f, -10f), follow.FollowOffset);
         Assert.Equal(55f, cam.fieldOfView);
         Assert.Equal(8f, vcam.Lens.Dutch);
+        Near(Vector3.up, vcam.transform.localPosition);
         // Placed by the follow offset, then tilted 12 degrees up from looking at the root.
         Near(root.position + follow.FollowOffset, cam.transform.position);
         Vector3 toRoot = (root.position - cam.transform.position).normalized;
@@ -160,6 +161,7 @@ public class CameraTests : World
         Near(BaseOffset, follow.FollowOffset);
         Assert.Equal(40f, cam.fieldOfView);
         Assert.Equal(0f, vcam.Lens.Dutch);
+        Near(Vector3.zero, vcam.transform.localPosition);
         Assert.Equal(0f, Vector3.Angle((root.position - cam.transform.position).normalized, cam.transform.forward), 1);
         Assert.Empty(Host.Exceptions);
     }
@@ -196,11 +198,10 @@ public class CameraTests : World
     [Fact]
     public void J37_delayed_return_once_only_locks_and_forced_reset()
     {
-        CameraPullbackTrigger box = null;
         Host.Build(() =>
         {
             Rig();
-            box = Box<CameraPullbackTrigger>(6f, 2f, ("triggerOnce", true), ("returnOnExit", false),
+            Box<CameraPullbackTrigger>(6f, 2f, ("triggerOnce", true), ("returnOnExit", false),
                 ("returnAfterDelay", true), ("returnDelay", 1f), ("lockMovementDuringTransition", true),
                 ("onPullbackStarted", Log("started")));
         });
