@@ -93,7 +93,7 @@ namespace VallaRel.DreamFood
         }
 
         /// <summary>
-        /// Version sans retour, pratique pour le bouton <c>GenericInteractable.onInteracted</c>
+        /// Version sans retour, pratique pour le bouton <c>GenericInteractable.onInteract</c>
         /// ou un <c>UnityEvent</c> dans l'Inspector.
         /// </summary>
         public void EatVoid() => Eat();
