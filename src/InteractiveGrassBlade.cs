@@ -84,7 +84,8 @@ public class InteractiveGrassBlade : MonoBehaviour
 
         // Mise à l'échelle pour compenser les proportions non-uniformes
         float dx_local = localWind.x / invScaleX;
-        float dz_local = localWind.z / invScaleZ;
+        // A Z-up blade stands through a -90° X rotation, so the world Z wind lands on its local Y.
+        float dz_local = _heightAxisIsZ ? localWind.y / Mathf.Max(0.001f, Mathf.Abs(s.y)) : localWind.z / invScaleZ;
 
         for (int i = 0; i < _baseVertices.Length; i++)
         {

@@ -33,8 +33,8 @@ public class NearCameraOcclusionManager : MonoBehaviour
         s_Occluders.Add(o);
 
         // If the manager is already running, hand this occluder to it so it stops doing its own
-        // per-frame LateUpdate work - a single shared loop drives everything.
-        if (s_Instance != null) o.SetManagerDriven(true);
+        // per-frame LateUpdate work - a single shared loop drives everything; without one it runs its own.
+        o.SetManagerDriven(s_Instance != null);
     }
 
     public static void Unregister(NearCameraOccluder o)
