@@ -21,7 +21,7 @@ public class EncounterTests : World
     // Writes a bone's pose each frame, as the player's Animator does before the strings' LateUpdate.
     class Pose : MonoBehaviour
     {
-        public Transform bone;
+        public Transform bone = null; // set by name, as a scene would
         public Vector3 rest;
         void Update() => bone.localPosition = rest;
     }
