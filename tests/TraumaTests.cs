@@ -201,6 +201,28 @@ public class TraumaTests : World
         Assert.Equal(0, tm.ActiveWatchingEyesCount);
     }
 
+    [Fact]
+    public void A_suppression_fade_shrinks_body_eyes_away_and_back_to_their_size()
+    {
+        var spine = Obj("Spine", player.transform, new Vector3(0f, 1f, 0f)).transform;
+        Host.Set(Add<SkinnedMeshRenderer>(Obj("Body", player.transform)), "bones", new[] { spine });
+        var tm = Trauma(("bodyEyePrefab", Prefab("BodyEye")), ("maxBodyEyeCount", 4), ("passiveTraumaRate", 0f));
+        tm.currentTrauma = 1f;
+        Host.Step();
+        var eye = spine.GetComponentsInChildren<Transform>().Last();
+        var size = eye.localScale.x;
+        tm.SetVisualsSuppressed(true, 0.5f);
+        Run(0.25f);
+        Assert.InRange(eye.localScale.x, 0.3f * size, 0.7f * size); // halfway through the shrink
+        Run(0.35f);
+        Assert.False(eye.gameObject.activeSelf);
+        tm.SetVisualsSuppressed(false, 0.5f);
+        Run(0.6f);
+        Assert.True(eye.gameObject.activeSelf);
+        Assert.Equal(size, eye.localScale.x, 3);
+        Assert.Equal(4, spine.childCount);
+    }
+
     // ---- J30: fear texts ----
     [Fact]
     public void Fear_texts_appear_around_the_watched_player_type_in_face_the_camera_and_fade_out()
