@@ -44,6 +44,9 @@ namespace StarterAssets
         private void Update()
         {
             if (_movementLocked) return;
+            // As in the stock asset, input reaches the controller through PlayerInput: none while it is disabled.
+            PlayerInput playerInput = GetComponent<PlayerInput>();
+            if (playerInput != null && !playerInput.enabled) return;
             Keyboard keyboard = Keyboard.current;
             if (keyboard == null) return;
 
