@@ -183,25 +183,38 @@ public class InspectionTests : World
         Run(0.2f);
         Assert.False(controller.IsInspecting);
         Assert.False(PromptShown);
+        Assert.Empty(Host.Exceptions);
     }
 
     [Fact]
-    public void Panel_types_on_unscaled_time_fades_out_and_can_be_shown_again_meanwhile()
+    public void Panel_styled_by_profile_types_on_unscaled_time_fades_out_and_can_be_shown_again_meanwhile()
     {
         PaintingInspectionUI ui = null;
-        Host.Build(() => ui = Add<PaintingInspectionUI>(new GameObject("UI"), ("typewriterSpeed", 10f)));
+        var font = new TMP_FontAsset();
+        Host.Build(() => ui = Add<PaintingInspectionUI>(new GameObject("UI"), ("typewriterSpeed", 10f), ("defaultFont", font)));
         ui.ApplyStyle();
         ui.HideImmediate();
+        TMP_Text Label(string name) => ui.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == name);
+        Assert.Same(font, Label("Body").font); // no profile: defaultFont
+
+        var profile = ScriptableObject.CreateInstance<InteractionUIStyleProfile>();
+        profile.font = new TMP_FontAsset();
+        profile.textColor = new Color(1f, 0f, 0f, 1f);
+        ui.styleProfile = profile;
+        ui.ApplyStyle();
+        Assert.Same(profile.font, Label("Title").font); // the profile's font wins
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), Label("Title").color);
+        Assert.Equal(40f, Label("Title").fontSize);
         var group = ui.GetComponentInChildren<CanvasGroup>(true);
         Assert.False(group.gameObject.activeInHierarchy);
 
         Time.timeScale = 0f;
         ui.Show("Titre", "abcdefghij", "Press any key to close");
-        var text = ui.GetComponentsInChildren<TMP_Text>(true).First(t => t.name == "Body");
+        var text = Label("Body");
         Run(0.55f);
         Assert.Equal(5, text.maxVisibleCharacters);
         ui.SetHint("Color restored");
-        Assert.Equal("Color restored", ui.GetComponentsInChildren<TMP_Text>().First(t => t.name == "Hint").text);
+        Assert.Equal("Color restored", Label("Hint").text);
 
         ui.Hide();
         Run(0.1f);
@@ -309,5 +322,6 @@ public class InspectionTests : World
         Run(8f);
         Assert.Single(AudioSource.clipsPlayedAtPoint, c => c.clip.name == "Cut");
         Assert.Single(Object.FindObjectsByType<Transform>(), t => t.name == "EndingMusic_AudioSource");
+        Assert.Empty(Host.Exceptions);
     }
 }
