@@ -71,7 +71,7 @@ namespace UnityEngine
             try { build(); }
             finally { deferring--; }
             if (deferring > 0) return;
-            var list = deferred.ToList();
+            var list = deferred.OrderBy(Order).ToList(); // stable: creation order within an execution order
             deferred.Clear();
             foreach (var c in list)
             {

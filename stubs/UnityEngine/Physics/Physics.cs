@@ -75,7 +75,7 @@ namespace UnityEngine
                 if (tMin > tMax) return false;
             }
             tHit = tMin;
-            return true;
+            return normal != Vector3.zero; // as in Unity, a collider around the ray's start is not hit
         }
 
         static List<Collider> ActiveColliders() => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled).ToList();
