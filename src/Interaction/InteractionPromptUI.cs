@@ -186,7 +186,7 @@ namespace Interaction
             label = tmp;
         }
 
-        static void ApplyOutline(TMP_Text target, InteractionUIStyleProfile profile)
+        internal static void ApplyOutline(TMP_Text target, InteractionUIStyleProfile profile)
         {
             if (target == null || profile == null) return;
             // TMP's fontMaterial gives this label its own material instance, so outline changes do

@@ -83,8 +83,9 @@ namespace Interaction
             Color hintColor = styleProfile.textColor;
             hintColor.a *= 0.75f;
             _hint.color = hintColor;
-            ApplyOutline(_title, styleProfile);
-            ApplyOutline(_body, styleProfile);
+            // The outline is set the prompt's way, on each label's own material.
+            InteractionPromptUI.ApplyOutline(_title, styleProfile);
+            InteractionPromptUI.ApplyOutline(_body, styleProfile);
 
             _background.enabled = styleProfile.useBackground;
             _background.color = styleProfile.backgroundColor;
@@ -239,24 +240,6 @@ namespace Interaction
             tmp.color = new Color(0.95f, 0.95f, 0.97f, 1f);
             tmp.raycastTarget = false;
             return tmp;
-        }
-
-        static void ApplyOutline(TMP_Text target, InteractionUIStyleProfile profile)
-        {
-            // fontMaterial is this label's own instance, so the font asset stays untouched.
-            var material = target.fontMaterial;
-            if (material == null) return;
-
-            if (profile.useOutline)
-            {
-                material.EnableKeyword(ShaderUtilities.Keyword_Outline);
-                material.SetColor(ShaderUtilities.ID_OutlineColor, profile.outlineColor);
-                material.SetFloat(ShaderUtilities.ID_OutlineWidth, profile.outlineWidth);
-            }
-            else
-            {
-                material.SetFloat(ShaderUtilities.ID_OutlineWidth, 0f);
-            }
         }
     }
 }
