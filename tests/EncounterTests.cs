@@ -6,14 +6,6 @@ using Xunit;
 
 public class EncounterTests : World
 {
-    static GameObject Player(Vector3 position)
-    {
-        var p = Obj("Player", null, position);
-        p.tag = "Player";
-        Add<CharacterController>(p, ("center", new Vector3(0f, 1f, 0f)));
-        return p;
-    }
-
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f) =>
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
     static void Same(Color expected, Color actual) => Assert.True(expected == actual, $"expected {expected}, got {actual}");

@@ -10,7 +10,8 @@ using Xunit;
 
 public class InteractionTests : World
 {
-    static GameObject Player(Vector3 position)
+    // A player without a body collider, so nothing but the scene blocks the line of sight.
+    static new GameObject Player(Vector3 position)
     {
         var go = Obj("Player", null, position);
         go.tag = "Player";

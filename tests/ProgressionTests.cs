@@ -9,14 +9,6 @@ using Xunit;
 
 public class ProgressionTests : World
 {
-    static GameObject Player(Vector3 position)
-    {
-        var player = Obj("Player", null, position);
-        player.tag = "Player";
-        Add<CharacterController>(player, ("center", new Vector3(0f, 1f, 0f)));
-        return player;
-    }
-
     // The manager as the Game scene holds it: a status label and a black fade overlay.
     static GameProgressionManager Manager(out TMP_Text status, out CanvasGroup fade)
     {

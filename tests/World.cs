@@ -12,4 +12,13 @@ public abstract class World
     protected World() { Host.Reset(); }
 
     protected static void Run(float seconds) => Host.Run(seconds, Frame);
+
+    // The player as the Game scene holds it: tagged "Player", with a CharacterController.
+    protected static GameObject Player(Vector3 position)
+    {
+        var player = Obj("Player", null, position);
+        player.tag = "Player";
+        Add<CharacterController>(player, ("center", new Vector3(0f, 1f, 0f)));
+        return player;
+    }
 }
