@@ -15,7 +15,7 @@ public class ProgressionTests : World
         var hud = Obj("ProgressionManager");
         status = Add<TextMeshProUGUI>(Obj("StatusText", hud.transform));
         fade = Add<CanvasGroup>(Obj("FadeOverlay", hud.transform));
-        return Add<GameProgressionManager>(hud, ("statusText", status), ("fadeOverlay", fade), ("statusDuration", 2f));
+        return Add<GameProgressionManager>(hud, ("statusText", status), ("fadeOverlay", fade));
     }
 
     static FragmentObjective Fragment(int index, Vector3 position, params (string, object)[] fields)
@@ -286,8 +286,7 @@ public class ProgressionTests : World
         Run(0.1f);
         Assert.Equal(1, activated);
         Assert.Equal("The painting is incomplete. Find the four fragments.", status.text);
-        Run(2f);
-        Assert.Equal("", status.text); // the status expires
+        status.text = ""; // to see whether the objective comes back
 
         checkpoint.ActivateCheckpointAndDeliverFragments(); // nothing carried: no delivery event, no objective again
         Assert.Equal(2, activated);

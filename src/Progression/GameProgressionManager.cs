@@ -25,8 +25,6 @@ namespace Progression
         [Header("Status (optional)")]
         [Tooltip("Label written by ShowStatus (checkpoint objective, tutorial prompts).")]
         [SerializeField] TMP_Text statusText;
-        [Tooltip("Seconds before the status label is cleared. 0 = stays until the next status.")]
-        [Min(0f)] [SerializeField] float statusDuration = 4f;
 
         [Header("Respawn")]
         [Tooltip("Full-screen black CanvasGroup faded in and out around the respawn. Optional: without it the timings still run.")]
@@ -42,7 +40,6 @@ namespace Progression
 
         // Inline as well, so queries made before Awake see "not collected".
         readonly FragmentState[] _fragments = new FragmentState[FragmentCount];
-        float _statusHideAt = -1f;
 
         void Awake()
         {
@@ -53,16 +50,6 @@ namespace Progression
         void OnDestroy()
         {
             if (Instance == this) Instance = null;
-        }
-
-        void Update()
-        {
-            // Unscaled, like the tutorial prompts, so a status still expires while time is slowed.
-            if (_statusHideAt >= 0f && Time.unscaledTime >= _statusHideAt)
-            {
-                if (statusText != null) statusText.text = string.Empty;
-                _statusHideAt = -1f;
-            }
         }
 
         // ------------------------------------------------------------ Fragments
@@ -150,9 +137,7 @@ namespace Progression
 
         public void ShowStatus(string text)
         {
-            if (statusText == null) return;
-            statusText.text = text;
-            _statusHideAt = statusDuration > 0f ? Time.unscaledTime + statusDuration : -1f;
+            if (statusText != null) statusText.text = text;
         }
 
         // ------------------------------------------------------------ Respawn
