@@ -99,7 +99,7 @@ namespace UnityEngine
 
         static bool Serializable(Type declared, object v)
         {
-            if (v == null) return !IsStandIn(declared) || true;
+            if (v == null) return true;
             var t = v.GetType();
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t.IsValueType || v is Object) return true;
