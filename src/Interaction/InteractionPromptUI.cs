@@ -51,15 +51,8 @@ namespace Interaction
         {
             if (label == null) return;
 
-            // Font priority is profile font, then defaultFont, then the manager fallback. The font
-            // is chosen even with no profile.
-            TMP_FontAsset font = null;
-            if (styleProfile != null && styleProfile.font != null)
-                font = styleProfile.font;
-            else if (defaultFont != null)
-                font = defaultFont;
-            else
-                font = InteractionUIManager.ResolveDehutiAltBookFont();
+            // The font is chosen even with no profile.
+            TMP_FontAsset font = ResolveFont(styleProfile, defaultFont);
 
             if (font != null)
                 label.font = font;
@@ -184,6 +177,16 @@ namespace Interaction
             tmp.color = new Color(0.95f, 0.95f, 0.97f, 1f);
             tmp.raycastTarget = false;
             label = tmp;
+        }
+
+        // Font priority is profile font, then defaultFont, then the manager fallback.
+        internal static TMP_FontAsset ResolveFont(InteractionUIStyleProfile profile, TMP_FontAsset defaultFont)
+        {
+            if (profile != null && profile.font != null)
+                return profile.font;
+            if (defaultFont != null)
+                return defaultFont;
+            return InteractionUIManager.ResolveDehutiAltBookFont();
         }
 
         internal static void ApplyOutline(TMP_Text target, InteractionUIStyleProfile profile)

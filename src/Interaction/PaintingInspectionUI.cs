@@ -49,15 +49,8 @@ namespace Interaction
         {
             if (_title == null) return;
 
-            // Same font priority as InteractionPromptUI: profile font, then defaultFont, then the
-            // manager fallback. A null result keeps the labels' current font.
-            TMP_FontAsset font = null;
-            if (styleProfile != null && styleProfile.font != null)
-                font = styleProfile.font;
-            else if (defaultFont != null)
-                font = defaultFont;
-            else
-                font = InteractionUIManager.ResolveDehutiAltBookFont();
+            // Same font priority as the prompt; a null result keeps the labels' current font.
+            TMP_FontAsset font = InteractionPromptUI.ResolveFont(styleProfile, defaultFont);
 
             if (font != null)
             {
