@@ -194,6 +194,10 @@ public class MenuTests : World
         Run(0.1f);
         Assert.InRange(source.time, pausedAt, pausedAt + 0.2f); // resumed where it paused
         fader.SetPlayingImmediate(false);
+        pausedAt = source.time;
+        fader.SetPlayingImmediate(true);
+        Assert.Equal(pausedAt, source.time); // resumed, not sent back to Start Time
+        fader.SetPlayingImmediate(false);
         Host.Set(fader, "pauseInsteadOfStop", false);
         fader.FadeOut();
         fader.SetPlayingImmediate(true);
@@ -249,25 +253,27 @@ public class MenuTests : World
 
     void BuildMenu()
     {
-        Host.Build(() =>
-        {
-            var canvas = Obj("Menu");
-            var panel = Obj("Settings", canvas.transform);
-            var tabs = new SettingsTab[2];
-            tabContents = new GameObject[2];
-            tabButtons = new Button[2];
-            for (int i = 0; i < 2; i++)
-            {
-                var t = Obj("Tab" + i, panel.transform);
-                tabContents[i] = Obj("Content" + i, t.transform);
-                tabButtons[i] = Add<Button>(Obj("Button" + i, t.transform));
-                tabs[i] = Add<SettingsTab>(t, ("content", tabContents[i]), ("tabButton", tabButtons[i]));
-            }
-            settings = Add<SettingsMenu>(panel, ("canvasFade", Add<CanvasGroupFader>(panel)), ("tabs", tabs));
-            menu = Add<MainMenuController>(canvas, ("settingsMenu", settings));
-            menu.OnStartRequested.AddListener(() => startRequests++);
-        });
+        Host.Build(MenuObjects);
         Host.Step(Frame);
+    }
+
+    void MenuObjects()
+    {
+        var canvas = Obj("Menu");
+        var panel = Obj("Settings", canvas.transform);
+        var tabs = new SettingsTab[2];
+        tabContents = new GameObject[2];
+        tabButtons = new Button[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var t = Obj("Tab" + i, panel.transform);
+            tabContents[i] = Obj("Content" + i, t.transform);
+            tabButtons[i] = Add<Button>(Obj("Button" + i, t.transform));
+            tabs[i] = Add<SettingsTab>(t, ("content", tabContents[i]), ("tabButton", tabButtons[i]));
+        }
+        settings = Add<SettingsMenu>(panel, ("canvasFade", Add<CanvasGroupFader>(panel)), ("tabs", tabs));
+        menu = Add<MainMenuController>(canvas, ("settingsMenu", settings));
+        menu.OnStartRequested.AddListener(() => startRequests++);
     }
 
     [Fact]
@@ -282,6 +288,26 @@ public class MenuTests : World
         Run(0.1f);
         Assert.Equal(1, startRequests);
         Assert.True(menu.HasStarted);
+    }
+
+    [Fact]
+    public void Menu_waits_for_the_scene_transition_that_brings_it_in()
+    {
+        SceneTransitionManager stm = null;
+        Host.RegisterScene("Boot", () => stm = Add<SceneTransitionManager>(Obj("STM")));
+        Host.RegisterScene("Menu", MenuObjects);
+        SceneManager.LoadScene("Boot");
+        Host.Step(Frame);
+        stm.LoadSceneWithTransition("Menu");
+        Run(0.8f); // the menu is in, the overlay still fades back
+        Assert.True(stm.IsTransitioning);
+        Host.Press(Key.Space);
+        Host.Step(Frame);
+        Assert.Equal(0, startRequests);
+        Run(0.5f);
+        Host.Press(Key.Space);
+        Host.Step(Frame);
+        Assert.Equal(1, startRequests);
     }
 
     [Fact]
@@ -394,6 +420,8 @@ public class MenuTests : World
         Assert.False(toggle.isOn);
         toggle.isOn = true;
         Assert.True(Screen.fullScreen);
+        toggle.isOn = false;
+        Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode); // a resolution change keeps the window
     }
 
     [Fact]

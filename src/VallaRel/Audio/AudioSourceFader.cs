@@ -306,8 +306,8 @@ namespace VallaRel.Audio
                 _source.volume = ResolveTargetVolume();
                 // UnPause resumes a paused track; only if it is still silent is Play called and
                 // the start position applied.
-                bool wasPlaying = _source.isPlaying;
                 _source.UnPause();
+                bool wasPlaying = _source.isPlaying;
                 if (!_source.isPlaying)
                 {
                     _source.Play();

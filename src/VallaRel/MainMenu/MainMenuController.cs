@@ -43,6 +43,9 @@ namespace VallaRel.MainMenu
             // With no settings menu assigned, the block is skipped and start input is always
             // accepted.
             if (blockStartWhenSettingsOpen && settingsMenu != null && settingsMenu.IsOpen) return;
+            // Une transition de scène en cours refuserait le chargement : l'entrée attend sa fin.
+            var transition = SceneTransition.SceneTransitionManager.Instance;
+            if (transition != null && transition.IsTransitioning) return;
 
             if (AnyStartInput())
             {

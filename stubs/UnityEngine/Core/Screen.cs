@@ -13,7 +13,12 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
+        // Windowed is the one mode that is not full screen; turning full screen on leaves a windowed mode for FullScreenWindow.
+        public static bool fullScreen
+        {
+            get => fullScreenMode != FullScreenMode.Windowed;
+            set => fullScreenMode = !value ? FullScreenMode.Windowed : fullScreen ? fullScreenMode : FullScreenMode.FullScreenWindow;
+        }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         internal static Resolution[] available = Defaults();
         public static Resolution[] resolutions => (Resolution[])available.Clone();
@@ -22,12 +27,11 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = width; Screen.height = height; fullScreenMode = fullscreenMode;
-            fullScreen = fullscreenMode != FullScreenMode.Windowed;
         }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
         static Resolution[] Defaults() => new[] { R(1280, 720), R(1600, 900), R(1920, 1080) };
         static Resolution R(int w, int h) => new Resolution { width = w, height = h };
-        internal static void Reset() { width = 1920; height = 1080; fullScreen = true; fullScreenMode = FullScreenMode.FullScreenWindow; available = Defaults(); }
+        internal static void Reset() { width = 1920; height = 1080; fullScreenMode = FullScreenMode.FullScreenWindow; available = Defaults(); }
     }
 }
