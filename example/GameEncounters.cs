@@ -32,14 +32,17 @@ static partial class Scenes
         Add<AvoidanceField>(field, ("affectedObjects", new List<Transform> { listed.transform }));
         Add<AvoidanceTarget>(Obj("AvoidingFlower", field.transform, new Vector3(1f, 0f, 0.5f)));
 
-        // PuppetStringsEffect: on a figure whose skinned body has the four limb bones, found by name.
+        // PuppetStringsEffect: on a figure whose skinned body has the four limb bones, found by name;
+        // its Animator holds the rig's pose, so a tug lifts a bone only while it lasts.
         var figure = Obj("PuppetFigure", null, new Vector3(-4f, 0f, 6f));
-        Add<SkinnedMeshRenderer>(Obj("Body", figure.transform));
+        var body = Add<SkinnedMeshRenderer>(Obj("Body", figure.transform));
         var spine = Obj("Spine", figure.transform, new Vector3(0f, 1.2f, 0f));
         Obj("LeftShoulder", spine.transform, new Vector3(-0.2f, 0.3f, 0f));
         Obj("RightShoulder", spine.transform, new Vector3(0.2f, 0.3f, 0f));
         Obj("LeftHand", spine.transform, new Vector3(-0.6f, -0.3f, 0f));
         Obj("RightHand", spine.transform, new Vector3(0.6f, -0.3f, 0f));
+        body.bones = spine.GetComponentsInChildren<Transform>();
+        Add<Animator>(figure);
         Add<PuppetStringsEffect>(figure);
 
         // GiantEyeController: its parts found by their names; it waits, closed, for the chapel.

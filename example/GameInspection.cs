@@ -14,9 +14,10 @@ static partial class Scenes
         var rig = Obj("CameraRig");
         Add<PaintingInspectionController>(rig);
 
-        // The ground's colour fade needs a renderer on the ground to carry the memory material.
+        // The ground's colour fade needs a renderer on the ground to carry the memory material
+        // (the Lit shader, declared with the giant eye's).
         Add<MeshRenderer>(ground);
-        var groundMemory = new Material(Shader.Declare("Universal Render Pipeline/Lit", "_BaseColor")) { name = "GroundMemory" };
+        var groundMemory = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "GroundMemory" };
 
         var progress = Object.FindAnyObjectByType<MainPaintingProgress>(FindObjectsInactive.Include);
         var ending = Add<EndingManager>(Obj("EndingManager"),

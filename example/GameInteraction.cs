@@ -13,11 +13,11 @@ static partial class Scenes
         var sign = Add<GenericInteractable>(Obj("Panneau", null, new Vector3(1.5f, 0f, 1.5f)),
             ("interactionMessage", "Les rêves nourrissent ceux qui n'ont plus peur."));
 
-        // The gauge sits next to TraumaManager (the trauma area's, or a plain one).
+        // The first dream food eaten adds the gauge next to TraumaManager (the trauma area's, or a
+        // plain one): DreamFoodConsumer does it, so the intro's trauma freeze holds until then.
         var trauma = Object.FindAnyObjectByType<TraumaManager>(FindObjectsInactive.Include);
         var traumaObject = trauma != null ? trauma.gameObject : Obj("TraumaManager");
         if (trauma == null) Add<TraumaManager>(traumaObject);
-        Add<TraumaGaugeController>(traumaObject);
 
         DreamFoodAt(new Vector3(-4f, 0.5f, 6f), "Rêve apaisant", DreamFoodType.ReduceFear);
         DreamFoodAt(new Vector3(4f, 0.5f, 6f), "Rêve figé", DreamFoodType.FreezeGauge);

@@ -82,6 +82,6 @@ static partial class Scenes
             ("initialBlackDelay", 0.5f), ("finalBlackDelay", 0.5f),
             ("typewriterCharDelay", 0.03f), ("lineHoldDuration", 0.6f), ("eraseCharDelay", 0.015f),
             ("blackFadeOutDuration", 0.8f));
-        intro.onIntroFinished.AddListener(() => Debug.Log("Intro finished: the player has control, trauma runs"));
+        intro.onIntroFinished.AddListener(() => Debug.Log("Intro finished: the player has control, trauma runs from " + TraumaManager.Instance.currentTrauma));
     }
 }

@@ -222,6 +222,8 @@ public class GrassPatch : MonoBehaviour
         Dictionary<Material, List<CombineInstance>> materialCombineMap = new Dictionary<Material, List<CombineInstance>>();
         List<VertexWindData> aggregateWindData = new List<VertexWindData>();
         List<Color32> aggregateVertexColors = new List<Color32>();
+        Dictionary<Material, List<VertexWindData>> windByMaterial = new Dictionary<Material, List<VertexWindData>>();
+        Dictionary<Material, List<Color32>> colorsByMaterial = new Dictionary<Material, List<Color32>>();
         Material baseFallbackMaterial = null;
 
         List<Vector3> activePositions = new List<Vector3>();
@@ -417,13 +419,15 @@ public class GrassPatch : MonoBehaviour
                 };
 
                 // Blades with no resolvable material are placed in no group, so their geometry is
-                // dropped from the mesh. Their wind and colour entries are still added below.
+                // dropped from the mesh, and so are their wind and colour entries below.
                 Material matKey = bladeMat != null ? bladeMat : baseFallbackMaterial;
                 if (matKey != null)
                 {
                     if (!materialCombineMap.ContainsKey(matKey))
                     {
                         materialCombineMap[matKey] = new List<CombineInstance>();
+                        windByMaterial[matKey] = new List<VertexWindData>();
+                        colorsByMaterial[matKey] = new List<Color32>();
                     }
                     materialCombineMap[matKey].Add(combineInstance);
                 }
@@ -432,18 +436,17 @@ public class GrassPatch : MonoBehaviour
                 byte alphaByte = (byte)Mathf.Clamp((int)(blendFactor * 255f), 0, 255);
                 Color32 vStandardColor = new Color32(255, 255, 255, applyVertexColorAlphaFade ? alphaByte : (byte)255);
 
-                // Wind and colour entries are added in blade order per vertex. They match the
-                // final vertex order only when every blade lands in a single material group in
-                // insertion order.
-                for (int v = 0; v < verts.Length; v++)
+                // Wind and colour entries are kept per material group, in blade order per vertex,
+                // and appended below in the order the groups are combined into the final mesh.
+                for (int v = 0; matKey != null && v < verts.Length; v++)
                 {
                     float vH = Mathf.Clamp01(((isZHeightAxis ? verts[v].z : verts[v].y) - minH) / heightSpan);
-                    aggregateWindData.Add(new VertexWindData
+                    windByMaterial[matKey].Add(new VertexWindData
                     {
                         worldPosXZ = new Vector2(spawnPos.x, spawnPos.z),
                         heightFactor = Mathf.Pow(vH, bendExponent)
                     });
-                    aggregateVertexColors.Add(vStandardColor);
+                    colorsByMaterial[matKey].Add(vStandardColor);
                 }
 
                 spawnedCount++;
@@ -458,6 +461,8 @@ public class GrassPatch : MonoBehaviour
         {
             Material mat = kvp.Key;
             List<CombineInstance> subCombines = kvp.Value;
+            aggregateWindData.AddRange(windByMaterial[mat]);
+            aggregateVertexColors.AddRange(colorsByMaterial[mat]);
 
             Mesh subMesh = new Mesh();
             // 32-bit indices let a patch exceed 65,535 vertices. At 4000 blades this limit is

@@ -249,25 +249,38 @@ public class AmbientTests : World
     {
         Add<BoxCollider>(Obj("Ground"), ("size", new Vector3(20f, 1f, 20f))); // top at y = 0.5
         var blade = Prefab(Blade(), withLeaf: false);
+        var small = Prefab(new Mesh { vertices = new[] { new Vector3(-0.1f, 0f, 0f), new Vector3(0.1f, 0f, 0f), new Vector3(0f, 1f, 0f) }, triangles = new[] { 0, 2, 1 } }, withLeaf: false);
         var go = Obj("Grass");
-        var patch = Add<GrassPatch>(go, ("prefabPetit", blade), ("bladeCount", 30), ("radius", 2f), ("minScale", Vector3.one), ("maxScale", Vector3.one),
-            ("meshRotationOffset", Vector3.zero), ("fadeHeightToZeroAtEdge", false), ("enableTipTapering", false),
+        var patch = Add<GrassPatch>(go, ("prefabPetit", blade), ("prefabMoyen", small), ("bladeCount", 30), ("radius", 2f), ("minScale", Vector3.one), ("maxScale", Vector3.one),
+            ("meshRotationOffset", Vector3.zero), ("fadeHeightToZeroAtEdge", false), ("enableTipTapering", false), ("edgeOrganicJitter", 0f),
             ("randomMaterials", new List<Material> { Mat("Green"), Mat("Dry") }));
         patch.GenerateGrassPatch();
 
         var mesh = go.GetComponent<MeshFilter>().sharedMesh;
-        Assert.True(mesh.vertexCount > 0 && mesh.vertexCount % 5 == 0 && mesh.vertexCount <= 150);
+        Assert.InRange(mesh.vertexCount, 3, 150);
         var verts = mesh.vertices;
         Assert.Equal(0.5f, verts.Min(v => v.y), 3); // rooted on the ground found by raycast
         Assert.Equal(1.5f, verts.Max(v => v.y), 3);
-        Assert.All(verts, v => Assert.InRange(new Vector2(v.x, v.z).magnitude, 0f, 2f * 1.2f + 0.1f));
+        Assert.All(verts, v => Assert.InRange(new Vector2(v.x, v.z).magnitude, 0f, 2f + 0.1f));
         Assert.Equal(2, go.GetComponent<MeshRenderer>().sharedMaterials.Length); // one sub-mesh per material
         Assert.Equal(2, mesh.subMeshCount);
-        var alphas = mesh.colors32.Select(c => c.a).ToArray();
-        Assert.Equal(mesh.vertexCount, alphas.Length);
-        Assert.Contains(alphas, a => a < 255); // fading toward the rim
-        Run(0.1f);
+        var colors = mesh.colors32;
+        Assert.Equal(mesh.vertexCount, colors.Length);
+        Assert.Contains(colors, c => c.a < 255); // fading toward the rim
+        // Each blade starts with its two roots: both carry the alpha of the blade's own distance to the centre.
+        var roots = Enumerable.Range(0, verts.Length).Where(i => Mathf.Abs(verts[i].y - 0.5f) < 1e-4f).ToArray();
+        for (int k = 0; k < roots.Length; k += 2)
+        {
+            Vector3 root = (verts[roots[k]] + verts[roots[k + 1]]) * 0.5f;
+            float fade = Mathf.Pow(Mathf.Cos(new Vector2(root.x, root.z).magnitude / 2f * Mathf.PI * 0.5f), 2f);
+            Assert.InRange(colors[roots[k]].a, fade * 255f - 2f, fade * 255f + 1f);
+            Assert.Equal(colors[roots[k]].a, colors[roots[k + 1]].a);
+        }
+        Run(0.5f);
         Assert.Equal(0, go.transform.childCount); // the temporary blades are gone
+        var swayed = go.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Assert.All(roots, i => Assert.Equal(verts[i], swayed[i])); // roots stay anchored
+        Assert.Contains(Enumerable.Range(0, verts.Length), i => swayed[i] != verts[i]);
 
         patch.ClearGrassPatch();
         Assert.Null(go.GetComponent<MeshFilter>().sharedMesh);

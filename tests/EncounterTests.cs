@@ -10,14 +10,6 @@ public class EncounterTests : World
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
     static void Same(Color expected, Color actual) => Assert.True(expected == actual, $"expected {expected}, got {actual}");
 
-    // Writes a bone's pose each frame, as the player's Animator does before the strings' LateUpdate.
-    class Pose : MonoBehaviour
-    {
-        public Transform bone = null; // set by name, as a scene would
-        public Vector3 rest;
-        void Update() => bone.localPosition = rest;
-    }
-
     // ---- J18 MusicTrigger ----
 
     [Fact]
@@ -303,7 +295,8 @@ public class EncounterTests : World
         PuppetStringsEffect strings = null;
         Host.Build(() =>
         {
-            foreach (var b in bones) Add<Pose>(b.gameObject, ("bone", b), ("rest", b.localPosition));
+            figure.GetComponentInChildren<SkinnedMeshRenderer>().bones = bones;
+            Add<Animator>(figure); // puts the rig back to its pose each frame before the strings' LateUpdate
             strings = Add<PuppetStringsEffect>(figure, ("minTugInterval", 1f), ("maxTugInterval", 1f));
         });
         float[] Lift() => bones.Select(b => b.position.y - 1.5f).ToArray();
@@ -327,7 +320,8 @@ public class EncounterTests : World
         // Cut: no more tugs; the strings leave the bones, rise slowly and fade to nothing.
         strings.CutAllStrings();
         var cutBase = bones[0].position;
-        bones[0].GetComponent<Pose>().rest += Vector3.forward * 3f;
+        figure.GetComponent<Animator>().enabled = false;
+        bones[0].position += Vector3.forward * 3f;
         Run(2f);
         Assert.All(Lift(), l => Assert.Equal(0f, l, 3));
         var line = Strings(figure)[0];
@@ -465,6 +459,15 @@ public class EncounterTests : World
         Near(LowerOpen, p.lower.localPosition, 1e-5f);
         Assert.False(p.animator.GetBool("Mad"));
         Assert.Empty(Host.Exceptions);
+    }
+
+    [Fact]
+    public void GiantEye_of_the_Game_scene_glows_and_its_pupil_is_black()
+    {
+        GameScene();
+        var eye = Object.FindAnyObjectByType<GiantEyeController>();
+        Same(new Color(0.9f, 0.9f, 0.88f, 1f) * 0.3f, eye.transform.Find("Oeil").GetComponent<Renderer>().sharedMaterial.GetColor("_EmissionColor"));
+        Same(Color.black, eye.pupilTransform.GetComponent<Renderer>().sharedMaterial.GetColor("_EmissionColor"));
     }
 
     [Fact]

@@ -521,6 +521,16 @@ public class TraumaTests : World
         Assert.Empty(Host.Exceptions);
     }
 
+    [Fact]
+    public void In_the_Game_scene_trauma_stays_at_zero_until_the_intro_hands_over()
+    {
+        GameScene();
+        float traumaAtHandOver = -1f;
+        Object.FindAnyObjectByType<IntroManager>().onIntroFinished.AddListener(() => traumaAtHandOver = TraumaManager.Instance.currentTrauma);
+        Run(8f);
+        Assert.Equal(0f, traumaAtHandOver);
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

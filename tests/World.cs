@@ -21,4 +21,12 @@ public abstract class World
         Add<CharacterController>(player, ("center", new Vector3(0f, 1f, 0f)));
         return player;
     }
+
+    // The Game scene as the example builds it, loaded and stepped one frame.
+    protected static void GameScene()
+    {
+        Host.RegisterScene("Game", Scenes.Game);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+        Host.Step(Frame);
+    }
 }
