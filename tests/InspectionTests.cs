@@ -102,6 +102,23 @@ public class InspectionTests : World
     }
 
     [Fact]
+    public void Entering_again_during_the_return_blend_gives_the_player_back_on_the_next_exit()
+    {
+        Scene();
+        Run(0.1f);
+        Host.Press(Key.E);
+        Run(1f);
+        Host.Press(Key.Escape);
+        Run(0.3f); // inside the 0.9 s return blend
+        Host.Press(Key.E);
+        Run(1f);
+        Assert.True(controller.IsInspecting);
+        Host.Press(Key.Escape);
+        Run(1.5f);
+        Assert.True(player.GetComponent<ThirdPersonController>().enabled);
+    }
+
+    [Fact]
     public void Only_a_painting_in_range_in_view_on_its_front_and_unoccluded_is_offered_nearest_first()
     {
         Scene();

@@ -644,7 +644,9 @@ namespace Interaction
         {
             if (freeze)
             {
-                _frozen.Clear();
+                // A re-entry during the return blend finds the player still frozen: the behaviours
+                // recorded then stay recorded, so the next unfreeze turns them back on.
+                if (!_playerFrozen) _frozen.Clear();
                 if (disableDuringInspection != null)
                 {
                     foreach (var b in disableDuringInspection)
