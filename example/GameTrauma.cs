@@ -9,15 +9,19 @@ using UnityEngine.UI;
 
 static partial class Scenes
 {
-    // An eye as its prefab holds it: a collider, the lids and the pupil's aiming centre.
-    static GameObject EyeModel(string name, Transform parent, Vector3 position)
+    // An eye as its prefab holds it: a collider, the lids and the pupil's aiming centre. As in the
+    // imported model, the centre hangs in a Z-up frame whose -X (the pupil's rest axis) is the
+    // eye's +Z, the way its detection cone looks.
+    internal static GameObject EyeModel(string name, Transform parent, Vector3 position)
     {
         var go = Obj(name, parent, position);
         Add<SphereCollider>(go, ("radius", 0.3f));
+        var armature = Obj("Armature", go.transform);
+        armature.transform.localRotation = Quaternion.LookRotation(Vector3.up, Vector3.left);
         Add<EyeBlinker>(go,
             ("paupiereHaute", Obj("Paupiere_Haute", go.transform).transform),
             ("paupiereBasse", Obj("Paupiere_Basse", go.transform).transform),
-            ("centreOeilViseur", Obj("Centre_Oeil_Viseur", go.transform).transform));
+            ("centreOeilViseur", Obj("Centre_Oeil_Viseur", armature.transform).transform));
         return go;
     }
 

@@ -774,10 +774,9 @@ public class TraumaManager : MonoBehaviour
             float fadeSpeedOut = _forceWhisperFadeOut ? _customWhisperFadeSpeed : (1.0f / Mathf.Max(0.05f, whisperFadeOutDuration));
             _currentWhisperVolume = Mathf.MoveTowards(_currentWhisperVolume, 0f, Time.deltaTime * fadeSpeedOut);
             
-            // The forced fade flag only clears once the source is audibly silent and was playing.
-            // If the source was already paused, the flag stays set and blocks playback until
-            // ForceStopWhispers.
-            if (_currentWhisperVolume <= 0.001f && whisperAudioSource.isPlaying)
+            // The forced fade flag clears once the volume is at 0, whether or not the source was
+            // still playing.
+            if (_currentWhisperVolume <= 0.001f)
             {
                 whisperAudioSource.Pause();
                 _forceWhisperFadeOut = false; // Réinitialise le fondu forcé une fois arrêté

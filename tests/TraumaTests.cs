@@ -295,6 +295,14 @@ public class TraumaTests : World
         tm.ResetWhisperStateOnRespawn();
         Assert.False(voice.isPlaying);
         Assert.Equal(0f, voice.volume);
+
+        eye.enabled = false;
+        Run(0.1f);
+        tm.FadeOutWhispers(); // a death while they are silent
+        Run(0.1f);
+        eye.enabled = true;
+        Run(1.5f);
+        Assert.True(voice.isPlaying && voice.volume > 0.5f); // the forced fade is over
     }
 
     // ---- J32: EyeBlinker ----
@@ -330,6 +338,22 @@ public class TraumaTests : World
         Assert.True(tm.IsBeingWatched);
         eye.enabled = false;
         Assert.False(tm.IsBeingWatched);
+    }
+
+    [Fact]
+    public void The_scenes_eye_model_aims_its_pupil_at_the_player_wherever_he_stands_in_its_cone()
+    {
+        var eye = EyeModel("Oeil", null, new Vector3(0f, 3f, 6f)).GetComponent<EyeBlinker>();
+        eye.transform.rotation = Quaternion.LookRotation(new Vector3(0f, 1.2f, 0f) - eye.transform.position);
+        Host.Set(eye, "minTempsEntreClignements", 100f);
+        Host.Set(eye, "maxTempsEntreClignements", 100f);
+        foreach (var at in new[] { new Vector3(2f, 0f, 0f), new Vector3(-2f, 0f, 0f), new Vector3(0f, 0f, 3f), new Vector3(-1.5f, 1.5f, 1f) })
+        {
+            player.transform.position = at;
+            Run(3f);
+            Vector3 gaze = eye.centreOeilViseur.TransformDirection(Vector3.left); // the pupil's rest axis
+            Assert.InRange(Vector3.Angle(gaze, at + Vector3.up * 1.2f - eye.transform.position), 0f, 2f);
+        }
     }
 
     [Fact]
