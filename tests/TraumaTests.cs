@@ -118,6 +118,11 @@ public class TraumaTests : World
         Run(1.5f);
         Assert.False(tm.IsBeingHaunted);
         Assert.Equal(0.5f, tm.GetCurrentPlayerSpeedMultiplier(), 2);
+        Add<StarterAssets.ThirdPersonController>(player); // walks at MoveSpeed 2 times the multiplier
+        Host.Step(Frame);
+        Host.Press(Key.W, 1f);
+        Run(1f);
+        Assert.Equal(1f, player.transform.position.z, 1);
     }
 
     [Fact]

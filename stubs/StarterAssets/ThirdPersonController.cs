@@ -1,4 +1,5 @@
 // Plain stand-in for the StarterAssets ThirdPersonController (outside code this game modified, not the real one), written from this game's callers.
+// It builds into the scripts' assembly, as in Unity, so that it reads TraumaManager's speed multiplier.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -59,6 +60,7 @@ namespace StarterAssets
             input = input.normalized;
 
             float speed = keyboard.leftShiftKey.isPressed && !_sprintLocked ? SprintSpeed : MoveSpeed;
+            if (TraumaManager.Instance != null) speed *= TraumaManager.Instance.GetCurrentPlayerSpeedMultiplier();
             Vector3 direction = Quaternion.Euler(0f, _yaw + _offset.x, 0f) * new Vector3(input.x, 0f, input.y);
             Vector3 motion = direction * (speed * Time.deltaTime);
 
