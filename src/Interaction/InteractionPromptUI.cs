@@ -120,15 +120,13 @@ namespace Interaction
             if (background != null) background.gameObject.SetActive(on);
         }
 
-        // Builds a center-bottom pill: centered, with padding, and
-        // explicitly clear of the left-side HUD zone.
-        void BuildDefaultUI()
+        // The screen overlay canvas that the built-in UIs hang from (PaintingInspectionUI's too).
+        internal static void BuildOverlayCanvas(GameObject gameObject, int sortingOrder)
         {
             var canvas = gameObject.GetComponent<Canvas>();
             if (canvas == null) canvas = gameObject.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            // A high order draws the prompt above overlay canvases with a lower sorting order.
-            canvas.sortingOrder = 500;
+            canvas.sortingOrder = sortingOrder;
 
             var scaler = gameObject.GetComponent<CanvasScaler>();
             if (scaler == null) scaler = gameObject.AddComponent<CanvasScaler>();
@@ -138,6 +136,14 @@ namespace Interaction
             scaler.matchWidthOrHeight = 0.5f;
 
             gameObject.AddComponent<GraphicRaycaster>();
+        }
+
+        // Builds a center-bottom pill: centered, with padding, and
+        // explicitly clear of the left-side HUD zone.
+        void BuildDefaultUI()
+        {
+            // A high order draws the prompt above overlay canvases with a lower sorting order.
+            BuildOverlayCanvas(gameObject, 500);
 
             var pill = new GameObject("PromptPill", typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(ContentSizeFitter));
             pill.transform.SetParent(transform, false);

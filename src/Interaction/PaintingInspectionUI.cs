@@ -179,19 +179,8 @@ namespace Interaction
         // hint line. The panel is a child, so this object stays active and its coroutines run.
         void BuildDefaultUI()
         {
-            var canvas = gameObject.GetComponent<Canvas>();
-            if (canvas == null) canvas = gameObject.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Just above the interaction prompt (500).
-            canvas.sortingOrder = 510;
-
-            var scaler = gameObject.GetComponent<CanvasScaler>();
-            if (scaler == null) scaler = gameObject.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
-
-            gameObject.AddComponent<GraphicRaycaster>();
+            InteractionPromptUI.BuildOverlayCanvas(gameObject, 510);
 
             _panel = new GameObject("InspectionPanel", typeof(RectTransform), typeof(Image), typeof(CanvasGroup));
             _panel.SetActive(false);
