@@ -183,8 +183,9 @@ namespace UnityEngine
             }
             foreach (var c in ActiveComponents()) if (Live(c)) Invoke(c, "Update");
             Coroutines.Resume(Coroutines.Phase.AfterUpdate);
-            foreach (var c in ActiveComponents()) if (c is Animator animator && Live(c)) animator.ApplyPose();
-            foreach (var c in ActiveComponents()) if (Live(c)) Invoke(c, "LateUpdate");
+            var late = ActiveComponents();
+            foreach (var c in late) if (c is Animator animator && Live(c)) animator.ApplyPose();
+            foreach (var c in late) if (Live(c)) Invoke(c, "LateUpdate");
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             ProcessDestroys(false);
             InputSystem.InputState.EndFrame();

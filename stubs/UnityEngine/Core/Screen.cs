@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        // Windowed is the one mode that is not full screen; turning full screen on leaves a windowed mode for FullScreenWindow.
+        // Windowed is the one mode that is not full screen; turning full screen on from Windowed picks FullScreenWindow.
         public static bool fullScreen
         {
             get => fullScreenMode != FullScreenMode.Windowed;
