@@ -591,8 +591,8 @@ public class EyeBlinker : MonoBehaviour
             pitch += (Mathf.PerlinNoise(_seedPitch + 37f, Time.time * 24f) - 0.5f) * 2f * tremFactor;
         }
 
-        Vector3 dirFinal = Quaternion.AngleAxis(yaw, Vector3.up)
-                         * Quaternion.AngleAxis(pitch, Vector3.right)
+        Vector3 dirFinal = Quaternion.AngleAxis(yaw, Vector3.forward)
+                         * Quaternion.AngleAxis(pitch, Vector3.up)
                          * dirLocalToPlayer;
 
         return ComputeLocalLookRotation(dirFinal);

@@ -362,6 +362,35 @@ public class TraumaTests : World
     }
 
     [Fact]
+    public void The_scenes_mad_eye_wanders_sideways_by_its_horizontal_amplitude_and_up_and_down_by_its_vertical_one()
+    {
+        var eye = EyeModel("Oeil", null, new Vector3(0f, 3f, 6f)).GetComponent<EyeBlinker>();
+        eye.transform.rotation = Quaternion.LookRotation(new Vector3(0f, 1.2f, 0f) - eye.transform.position);
+        foreach (var (f, v) in new (string, object)[] { ("eyeMode", EyeBlinker.EyeMode.MadEye), ("madMicroTremor", 0f), ("enableBursts", false) })
+            Host.Set(eye, f, v);
+        (float sideways, float upDown) Wander(float h, float v)
+        {
+            Host.Set(eye, "madAmplitudeH", h);
+            Host.Set(eye, "madAmplitudeV", v);
+            Run(1f);
+            var yaws = new List<float>();
+            var pitches = new List<float>();
+            for (int i = 0; i < 40; i++)
+            {
+                Run(0.1f);
+                Vector3 gaze = eye.transform.InverseTransformDirection(eye.centreOeilViseur.TransformDirection(Vector3.left));
+                yaws.Add(Mathf.Atan2(gaze.x, gaze.z) * Mathf.Rad2Deg);
+                pitches.Add(Mathf.Asin(gaze.y) * Mathf.Rad2Deg);
+            }
+            return (yaws.Max() - yaws.Min(), pitches.Max() - pitches.Min());
+        }
+        var (sideways, upDown) = Wander(55f, 0f);
+        Assert.True(sideways > 10f && upDown < 1f, $"{sideways} {upDown}");
+        (sideways, upDown) = Wander(0f, 40f);
+        Assert.True(sideways < 1f && upDown > 10f, $"{sideways} {upDown}");
+    }
+
+    [Fact]
     public void Detection_keeps_the_eye_open_within_the_exit_margin_only()
     {
         var tm = Trauma(("passiveTraumaRate", 0f));
