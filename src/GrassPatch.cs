@@ -470,6 +470,14 @@ public class GrassPatch : MonoBehaviour
             subMesh.indexFormat = IndexFormat.UInt32;
             subMesh.CombineMeshes(subCombines.ToArray(), true, true);
 
+            // CombineMeshes copies the vertices, so each blade's tapered copy is freed once its
+            // group is built.
+            foreach (CombineInstance bladeCombine in subCombines)
+            {
+                if (Application.isPlaying) Destroy(bladeCombine.mesh);
+                else DestroyImmediate(bladeCombine.mesh);
+            }
+
             CombineInstance subCombineEntry = new CombineInstance
             {
                 mesh = subMesh,
@@ -489,6 +497,13 @@ public class GrassPatch : MonoBehaviour
         {
             // On combine toutes les sous-groupes SANS les mélanger spatialement (garde les matériaux séparés par blocs)
             combinedFinalMesh.CombineMeshes(finalSubMeshesCombines.ToArray(), false, false);
+        }
+
+        // The per-material meshes were only inputs of this combine, so they are freed too.
+        foreach (CombineInstance groupCombine in finalSubMeshesCombines)
+        {
+            if (Application.isPlaying) Destroy(groupCombine.mesh);
+            else DestroyImmediate(groupCombine.mesh);
         }
 
         // Appliquer les Vertex Colors dégradées aux bords si activé
@@ -519,6 +534,10 @@ public class GrassPatch : MonoBehaviour
 
         // RÉINITIALISER L'ANIMATION DU VENT
         InitCombinedMeshAnimation();
+        // The filter now shows the animated copy made from the combined mesh, which nothing
+        // holds any more.
+        if (Application.isPlaying) Destroy(combinedFinalMesh);
+        else DestroyImmediate(combinedFinalMesh);
         Debug.Log("🌾 Herbe aux pointes affinées (Tapering) générée en UN SEUL GAMEOBJECT avec succès !");
     }
 
@@ -548,6 +567,12 @@ public class GrassPatch : MonoBehaviour
 
         _vertexWindData = null;
         _baseVertices = null;
+        // The animated copy is freed here, since OnDestroy can no longer reach it once dropped.
+        if (_deformedMesh != null)
+        {
+            if (Application.isPlaying) Destroy(_deformedMesh);
+            else DestroyImmediate(_deformedMesh);
+        }
         _deformedMesh = null;
     }
 
