@@ -30,6 +30,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
 
     private int _islandCount;
     private float[] _islandCenterX;
+    private float[] _islandCenterY;
     private float[] _islandCenterZ;
     private float _spawnTimer;
 
@@ -43,6 +44,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
     {
         public Mesh weldedMesh;
         public float[] centerX;
+        public float[] centerY;
         public float[] centerZ;
     }
 
@@ -58,6 +60,12 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
         if (mf == null || mf.sharedMesh == null) return;
 
         Mesh originalMesh = mf.sharedMesh;
+        // A filter already holding a welded mesh from the cache is traced back to its source, so
+        // calling the command again does not weld the islands a second time.
+        foreach (var cached in _weldCache)
+        {
+            if (cached.Value.weldedMesh == originalMesh) originalMesh = cached.Key.Item1;
+        }
         // Cache key: includes the welding configuration (Enabled state + Strength)
         var cacheKey = (originalMesh, fixBlenderFloatingLeaves, Mathf.RoundToInt(blenderWeldStrength * 1000f));
 
@@ -69,6 +77,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
                 if (!fixBlenderFloatingLeaves || weldData.weldedMesh != null)
                 {
                     _islandCenterX = weldData.centerX;
+                    _islandCenterY = weldData.centerY;
                     _islandCenterZ = weldData.centerZ;
                     _islandCount = weldData.centerX.Length;
 
@@ -161,6 +170,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
 
         _islandCount = clusters.Count;
         _islandCenterX = new float[_islandCount];
+        _islandCenterY = new float[_islandCount];
         _islandCenterZ = new float[_islandCount];
 
         int[][] islandVertexIndices = new int[_islandCount][];
@@ -172,20 +182,24 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
             islandVertexIndices[clusterIdx] = indices.ToArray();
 
             float sumX = 0f;
+            float sumY = 0f;
             float sumZ = 0f;
 
             for (int i = 0; i < indices.Count; i++)
             {
                 sumX += verts[indices[i]].x;
+                sumY += verts[indices[i]].y;
                 sumZ += verts[indices[i]].z;
             }
 
-            // Each centre is a plain mean in local X/Z. Height is ignored, which is why leaves
-            // later spawn at local Y zero.
+            // Each centre is a plain mean in local space. Its height is kept so leaves spawn in
+            // the foliage, whatever the tree's pivot; welding below moves X/Z only.
             float centerX = sumX / indices.Count;
+            float centerY = sumY / indices.Count;
             float centerZ = sumZ / indices.Count;
 
             _islandCenterX[clusterIdx] = centerX;
+            _islandCenterY[clusterIdx] = centerY;
             _islandCenterZ[clusterIdx] = centerZ;
 
             clusterIdx++;
@@ -252,6 +266,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
             {
                 weldedMesh = weldedMesh,
                 centerX = _islandCenterX,
+                centerY = _islandCenterY,
                 centerZ = _islandCenterZ
             };
 
@@ -264,6 +279,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
             {
                 weldedMesh = null,
                 centerX = _islandCenterX,
+                centerY = _islandCenterY,
                 centerZ = _islandCenterZ
             };
         }
@@ -298,7 +314,7 @@ public class TreeFoliageWindAndLeaves : MonoBehaviour
 
         // The spawn point is converted from local space, so tree scale and rotation carry over to
         // where the leaf appears.
-        Vector3 spawnLocalPos = new Vector3(_islandCenterX[index], 0f, _islandCenterZ[index]);
+        Vector3 spawnLocalPos = new Vector3(_islandCenterX[index], _islandCenterY[index], _islandCenterZ[index]);
         Vector3 spawnWorldPos = transform.TransformPoint(spawnLocalPos);
 
         Quaternion randomRot = Quaternion.Euler(

@@ -217,6 +217,26 @@ public class AmbientTests : World
         Assert.Empty(Host.Exceptions);
     }
 
+    [Fact]
+    public void Tree_with_its_pivot_at_the_base_drops_leaves_from_the_foliage_and_a_second_weld_changes_nothing()
+    {
+        var mesh = Cards(0.1f, new Vector3(-2f, 2f, 0f), new Vector3(2f, 2.5f, 0f)); // foliage 2 m and 2.5 m above the pivot
+        var prefab = Prefab(Cards(0.05f, Vector3.zero), withLeaf: false);
+        var tree = Shape("Tree", null, new Vector3(0f, 1f, 0f), mesh, Mat("Foliage"));
+        TreeFoliageWindAndLeaves foliage = null;
+        Host.Build(() => foliage = Add<TreeFoliageWindAndLeaves>(tree, ("leafPrefab", prefab), ("blenderWeldStrength", 0.5f), ("spawnInterval", 0.1f), ("fallSpeed", 0f), ("swayAmount", 0f)));
+        Run(0.5f);
+        var leaves = Object.FindObjectsByType<FallingLeaf>();
+        Assert.NotEmpty(leaves);
+        Assert.All(leaves, l => Assert.Contains(new[] { new Vector3(0f, 3f, 0f), new Vector3(1f, 3.5f, 0f) }, s => (s - l.transform.position).magnitude < 1e-3f));
+
+        var welded = tree.GetComponent<MeshFilter>().sharedMesh;
+        var shown = welded.vertices;
+        foliage.InitAndWeldMesh(); // the context-menu command, once more
+        Assert.Same(welded, tree.GetComponent<MeshFilter>().sharedMesh);
+        Assert.Equal(shown, tree.GetComponent<MeshFilter>().sharedMesh.vertices);
+    }
+
     // ── J15 ──
     [Fact]
     public void Grass_patch_sways_blade_tips_within_its_strength_and_keeps_the_roots()
