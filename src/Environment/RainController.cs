@@ -536,6 +536,9 @@ namespace Environment
 
         private void SetRunning(bool on)
         {
+            // Starting again cancels a fade still running from StopRainSmooth, which would
+            // otherwise silence and stop the sound while the rain falls.
+            if (on && _audioFadeRoutine != null) StopCoroutine(_audioFadeRoutine);
             if (_rain != null)
             {
                 // Includes children, so any sub-emitters under the rain system start and stop with
