@@ -123,7 +123,7 @@ namespace VallaRel.Avoidance
                 }
 
                 bool returning;
-                Vector3 target = ComputeTargetPosition(entry.home, playerPos, out returning);
+                Vector3 target = ComputeTargetPosition(entry.home, entry.transform.position, playerPos, out returning);
                 // Separate smoothing times make the return slower than the escape; with defaults
                 // 1.6 s against 0.9 s.
                 float smooth = returning ? returnSmoothTime : smoothTime;
@@ -139,9 +139,9 @@ namespace VallaRel.Avoidance
             }
         }
 
-        private Vector3 ComputeTargetPosition(Vector3 home, Vector3 playerPos, out bool returning)
+        private Vector3 ComputeTargetPosition(Vector3 home, Vector3 current, Vector3 playerPos, out bool returning)
         {
-            // Cible = position d'origine, sauf si le joueur est dans le rayon d'évitement.
+            // Cible = position d'origine, sauf si le joueur est dans le rayon d'évitement ou la zone tampon.
             Vector3 toHome = home - playerPos;
 
             // The distance is measured from home, not from the object's current position, so an
@@ -176,10 +176,10 @@ namespace VallaRel.Avoidance
                 return home + outward * (avoidanceStrength * closeness);
             }
 
-            // Between avoidanceRadius and returnRadius the target is home too, with the slower
-            // return smoothing.
+            // Between avoidanceRadius and returnRadius the object holds where it is: one pushed
+            // aside goes home only once the player is beyond returnRadius.
             returning = true;
-            return home;
+            return current;
         }
 
         // Direction de secours déterministe quand l'objet est pile sur le joueur.
