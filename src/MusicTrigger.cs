@@ -66,16 +66,16 @@ public class MusicTrigger : MonoBehaviour
 
             if (destroyGameObjectOnTrigger)
             {
-                // When the source lives on another object, destroying this trigger does not stop
-                // the playback.
-                if (targetAudioSource != null && targetAudioSource.gameObject != this.gameObject)
+                // When the source lives outside this object and its children, destroying this
+                // trigger does not stop the playback.
+                if (targetAudioSource != null && !targetAudioSource.transform.IsChildOf(transform))
                 {
-                    // Using an external AudioSource on another object, safe to destroy this trigger
+                    // Using an external AudioSource outside this trigger, safe to destroy this trigger
                     Destroy(this.gameObject);
                 }
                 else if (musicClip != null)
                 {
-                    // Using a dedicated AudioSource on this trigger, wait for clip duration
+                    // Using a dedicated AudioSource on this trigger or a child, wait for clip duration
                     Destroy(this.gameObject, musicClip.length + 0.2f);
                 }
                 else
@@ -111,8 +111,9 @@ public class MusicTrigger : MonoBehaviour
             return true;
         }
 
-        // Check for CharacterController parent (common for FPS controllers)
-        if (other.GetComponentInParent<CharacterController>() != null)
+        // Check for CharacterController parent carrying the tag (common for FPS controllers)
+        CharacterController controller = other.GetComponentInParent<CharacterController>();
+        if (controller != null && controller.CompareTag(playerTag))
         {
             return true;
         }

@@ -56,7 +56,8 @@ public class EncounterTests : World
         var group = new UnityEngine.Audio.AudioMixerGroup();
         var clip = AudioClip.OfSeconds("Cue", 5f);
         GameObject a = Obj("A"), b = Obj("B", null, new Vector3(10f, 0f, 0f)), c = Obj("C", null, new Vector3(20f, 0f, 0f));
-        AudioSource outside = null, own = null;
+        GameObject d = Obj("D", null, new Vector3(30f, 0f, 0f));
+        AudioSource outside = null, own = null, child = null;
         Host.Build(() =>
         {
             Add<BoxCollider>(stranger);
@@ -66,6 +67,8 @@ public class EncounterTests : World
             own = Add<AudioSource>(b, ("playOnAwake", false));
             Add<MusicTrigger>(b, ("musicClip", clip), ("destroyGameObjectOnTrigger", false));
             Add<MusicTrigger>(c); // no clip
+            child = Add<AudioSource>(Obj("Speaker", d.transform), ("playOnAwake", false));
+            Add<MusicTrigger>(d, ("musicClip", clip), ("targetAudioSource", child));
         });
         stranger.transform.position = Vector3.zero;
         Run(0.2f);
@@ -90,6 +93,14 @@ public class EncounterTests : World
         rig.transform.position = new Vector3(20f, 0f, 0f);
         Host.Step(Frame);
         Assert.True(c == null);
+
+        // A source on a child of the trigger plays to its end before the trigger goes with it.
+        rig.transform.position = new Vector3(30f, 0f, 0f);
+        Host.Step(Frame);
+        Run(4f);
+        Assert.True(d != null && child.isPlaying);
+        Run(1.3f);
+        Assert.True(d == null);
         Assert.Empty(Host.Exceptions);
     }
 
