@@ -51,6 +51,8 @@ namespace VallaRel.SceneTransition
         /// <summary>True pendant toute la séquence fade-in → load → unload → fade-out.</summary>
         public bool IsTransitioning { get; private set; }
 
+        private Coroutine _entryFade;
+
         // ------------------------------------------------------------------
 
         private void Awake()
@@ -88,8 +90,8 @@ namespace VallaRel.SceneTransition
         {
             if (startFullyVisible)
             {
-                // This entry fade does not set IsTransitioning.
-                StartCoroutine(FadeRoutine(1f, 0f, fadeOutDuration, deactivateAtEnd: true));
+                // This entry fade does not set IsTransitioning; a transition stops it.
+                _entryFade = StartCoroutine(FadeRoutine(1f, 0f, fadeOutDuration, deactivateAtEnd: true));
             }
         }
 
@@ -171,6 +173,10 @@ namespace VallaRel.SceneTransition
             // This is set before the first yield, so a second call in the same frame is refused by
             // CanStartTransition.
             IsTransitioning = true;
+            if (_entryFade != null)
+            {
+                StopCoroutine(_entryFade);
+            }
             SetOverlayActive(true);
             SetRaycastBlocking(blockInputDuringTransition);
 
