@@ -78,7 +78,11 @@ public class NearCameraOccluder : MonoBehaviour
     bool _cameraMode;
     readonly List<Renderer> _sceneFadeRenderers = new List<Renderer>();
     readonly List<Renderer> _sceneHideRenderers = new List<Renderer>();
-    readonly HashSet<Renderer> _cameraHidden = new HashSet<Renderer>();
+    /// <summary>
+    /// Renderers this script hard-hid, in either mode. The evaluation passes re-enable only these,
+    /// so a renderer switched off by other code stays off.
+    /// </summary>
+    readonly HashSet<Renderer> _hardHiddenRenderers = new HashSet<Renderer>();
     bool _hardHidden;
     /// <summary>
     /// Lets Evaluate cache lazily if it runs before this component has cached its own targets.
@@ -308,10 +312,10 @@ public class NearCameraOccluder : MonoBehaviour
                     r.enabled = false;
                     // Only renderers this script disabled are recorded. The Remove check below
                     // means renderers switched off elsewhere are never re-enabled.
-                    _cameraHidden.Add(r);
+                    _hardHiddenRenderers.Add(r);
                 }
             }
-            else if (dist >= hideDistance + hysteresis && _cameraHidden.Remove(r) && !r.enabled)
+            else if (dist >= hideDistance + hysteresis && _hardHiddenRenderers.Remove(r) && !r.enabled)
             {
                 r.enabled = true;
             }
@@ -378,15 +382,15 @@ public class NearCameraOccluder : MonoBehaviour
             var r = _renderers[i];
             if (r == null) continue;
 
-            // Fade-capable renderers are re-enabled in Play mode, so one left disabled by the
-            // hard-hide fallback comes back.
+            // A fade-capable renderer left disabled by the hard-hide fallback is re-enabled in
+            // Play mode; one disabled by other code stays off.
             if (useShaderFadeIfSupported && _rendererSupportsFade[i])
             {
                 r.GetPropertyBlock(_mpb);
                 _mpb.SetFloat(NearCameraFadeAlpha, fade);
                 r.SetPropertyBlock(_mpb);
 
-                if (play && !r.enabled) r.enabled = true;
+                if (play && _hardHiddenRenderers.Remove(r)) r.enabled = true;
                 continue;
             }
 
@@ -397,8 +401,11 @@ public class NearCameraOccluder : MonoBehaviour
 
             bool wantHide = dist <= hideDistance;
             bool wantReveal = dist >= hideDistance + hysteresis; // hysteresis: must peek out before showing again
-            if (wantHide) r.enabled = false;
-            else if (wantReveal) r.enabled = true;
+            if (wantHide)
+            {
+                if (r.enabled) { r.enabled = false; _hardHiddenRenderers.Add(r); }
+            }
+            else if (wantReveal && _hardHiddenRenderers.Remove(r)) r.enabled = true;
         }
 
         if (play && _particles.Count > 0)
@@ -440,12 +447,12 @@ public class NearCameraOccluder : MonoBehaviour
         // here.
         RestoreList(_sceneFadeRenderers, false);
 
-        // Undo camera mode hard hides
-        foreach (var r in _cameraHidden)
+        // Undo hard hides
+        foreach (var r in _hardHiddenRenderers)
         {
             if (r != null && !r.enabled) r.enabled = true;
         }
-        _cameraHidden.Clear();
+        _hardHiddenRenderers.Clear();
 
         // Particle emission is only ever toggled in Play mode, so it is only restored there.
         if (play) SetParticles(true);

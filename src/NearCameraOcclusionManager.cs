@@ -69,9 +69,10 @@ public class NearCameraOcclusionManager : MonoBehaviour
 
     void OnDisable()
     {
-        // Cleared only if this is the current instance, so disabling an older manager doesn't
-        // orphan a newer one.
-        if (s_Instance == this) s_Instance = null;
+        // Only the current instance clears itself and hands the occluders back, so disabling an
+        // older manager neither orphans a newer one nor takes its occluders from it.
+        if (s_Instance != this) return;
+        s_Instance = null;
 
         // Hand occluders back to their own LateUpdate pass if the manager leaves the scene,
         // so a missing manager doesn't silently kill the fade.

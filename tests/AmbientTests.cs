@@ -448,6 +448,35 @@ public class AmbientTests : World
         Assert.Equal(0f, Fade(bush));
     }
 
+    [Fact]
+    public void Occluder_leaves_off_a_renderer_other_code_switched_off()
+    {
+        MainCamera(new Vector3(0f, 0f, -2.5f));
+        var bush = Shape("Bush", null, Vector3.zero, null, Mat("Fade", "_NearCameraFadeAlpha"));
+        Host.Build(() => Add<NearCameraOccluder>(bush, ("fadeStartDistance", 3f), ("hideDistance", 1f)));
+        Run(0.1f);
+        bush.GetComponent<Renderer>().enabled = false;
+        Run(0.1f);
+        Assert.False(bush.GetComponent<Renderer>().enabled);
+    }
+
+    [Fact]
+    public void Disabling_an_older_manager_leaves_the_occluders_with_the_newer_one()
+    {
+        MainCamera(new Vector3(0f, 0f, -1f));
+        var bush = Shape("Bush", null, Vector3.zero, null, Mat("Fade", "_NearCameraFadeAlpha"));
+        NearCameraOcclusionManager older = null;
+        Host.Build(() =>
+        {
+            Add<NearCameraOccluder>(bush, ("fadeStartDistance", 3f), ("hideDistance", 1f));
+            older = Add<NearCameraOcclusionManager>(Obj("Level A"), ("updateInterval", 0.1f));
+            Add<NearCameraOcclusionManager>(Obj("Level B"), ("updateInterval", 0.1f));
+        });
+        older.enabled = false;
+        Run(0.05f);
+        Assert.True(float.IsNaN(Fade(bush))); // still the newer manager's, not its own pass
+    }
+
     // ── J21 ──
     [Fact]
     public void Rain_builds_on_enable_follows_the_player_and_stops_smoothly()
