@@ -387,6 +387,9 @@ public class CameraPullbackTrigger : MonoBehaviour
 
         ThirdPersonController controller = ResolveController(null);
         Transform aim = ResolveAimTransform();
+        // While this box's pullback or return still runs, its Start values hold the framing from
+        // before it, so a new entry changes that framing again rather than the offset camera.
+        PullbackState previous = _state;
 
         PullbackState state = new PullbackState
         {
@@ -404,7 +407,7 @@ public class CameraPullbackTrigger : MonoBehaviour
                 state.HasFollow = true;
                 state.StartFollow = state.Follow.FollowOffset;
                 state.TargetFollow = useRelativeFollowOffset
-                    ? state.StartFollow + followOffsetChange
+                    ? (previous != null && previous.HasFollow ? previous.StartFollow : state.StartFollow) + followOffsetChange
                     : followOffsetChange;
                 anyChannel = true;
             }
@@ -429,7 +432,7 @@ public class CameraPullbackTrigger : MonoBehaviour
                 state.StartFov = state.Camera.Lens.FieldOfView;
                 // In relative mode, targetFov is a delta added to the captured field of view
                 // rather than an absolute value.
-                state.TargetFov = useRelativeFov ? state.StartFov + targetFov : targetFov;
+                state.TargetFov = useRelativeFov ? (previous != null && previous.HasFov ? previous.StartFov : state.StartFov) + targetFov : targetFov;
                 anyChannel = true;
             }
 
@@ -439,7 +442,7 @@ public class CameraPullbackTrigger : MonoBehaviour
             {
                 state.HasDutch = true;
                 state.StartDutch = state.Camera.Lens.Dutch;
-                state.TargetDutch = state.StartDutch + dutchOffset;
+                state.TargetDutch = (previous != null && previous.HasDutch ? previous.StartDutch : state.StartDutch) + dutchOffset;
                 anyChannel = true;
             }
         }
@@ -450,7 +453,7 @@ public class CameraPullbackTrigger : MonoBehaviour
         {
             state.HasAimLocalPos = true;
             state.StartAimLocalPos = aim.localPosition;
-            state.TargetAimLocalPos = state.StartAimLocalPos + aimLocalPositionOffset;
+            state.TargetAimLocalPos = (previous != null && previous.HasAimLocalPos ? previous.StartAimLocalPos : state.StartAimLocalPos) + aimLocalPositionOffset;
             anyChannel = true;
         }
 

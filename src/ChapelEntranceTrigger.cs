@@ -487,18 +487,23 @@ public class ChapelEntranceTrigger : MonoBehaviour
         // blends their difference as an offset.
         Vector2 startCurrent = controller.GetCameraYawPitch(true);
         Vector2 startBase = controller.GetCameraYawPitch(false);
-        Vector2 targetYawPitch = BuildTargetYawPitch(startCurrent, cameraRoot);
+        // An entry while the previous turn or its return still runs keeps that turn's origin, so
+        // the view later returns to where it was before the first entry.
+        Vector2 originYawPitch = _reorientActive ? _originYawPitch : startCurrent;
+        Vector2 targetYawPitch = BuildTargetYawPitch(originYawPitch, cameraRoot);
         if (adjustCameraAimRotationOffsetXYZ)
             targetYawPitch += new Vector2(cameraAimRotationOffsetXYZ.y, cameraAimRotationOffsetXYZ.x);
         Transform aimTransform = rotateCameraAimTransform ? ResolveCameraAimTransform() : null;
         Quaternion aimStart = aimTransform != null ? aimTransform.rotation : Quaternion.identity;
-        Quaternion aimTarget = aimTransform != null ? BuildTargetRotation(aimStart, aimTransform) : Quaternion.identity;
+        Quaternion aimOrigin = _reorientActive && _reorientAimTransform == aimTransform ? _originAimRotation : aimStart;
+        Quaternion aimTarget = aimTransform != null ? BuildTargetRotation(aimOrigin, aimTransform) : Quaternion.identity;
         CameraFramingState framingState = CaptureCameraFraming(aimTransform);
+        CameraFramingState originFraming = _reorientActive && _originFraming != null ? _originFraming : framingState;
         // These values are what ForceResetImmediate restores if the routine is interrupted.
-        _originYawPitch = startCurrent;
-        _originAimRotation = aimStart;
+        _originYawPitch = originYawPitch;
+        _originAimRotation = aimOrigin;
         _reorientAimTransform = aimTransform;
-        _originFraming = framingState;
+        _originFraming = originFraming;
         _reorientTransformRoot = null;
         _reorientActive = true;
 
@@ -542,16 +547,16 @@ public class ChapelEntranceTrigger : MonoBehaviour
 
             // Built only at return time, so it starts from the live values and respects other
             // framing owners active at that point.
-            CameraFramingState returnFramingState = BuildReturnCameraFramingState(framingState, aimTransform);
+            CameraFramingState returnFramingState = BuildReturnCameraFramingState(originFraming, aimTransform);
 
             // Returns from the live angle, not the target, so the player's look input during the
             // hold does not cause a snap.
             if (keepNewAngleAfterTransition)
-                yield return BlendYawPitchAndAimRotation(controller, controller.GetCameraYawPitch(true), startCurrent, Mathf.Max(0.01f, returnDuration), returnCurve, true, aimTransform, aimTransform != null ? aimTransform.rotation : Quaternion.identity, aimStart, returnFramingState);
+                yield return BlendYawPitchAndAimRotation(controller, controller.GetCameraYawPitch(true), originYawPitch, Mathf.Max(0.01f, returnDuration), returnCurve, true, aimTransform, aimTransform != null ? aimTransform.rotation : Quaternion.identity, aimOrigin, returnFramingState);
             else
             {
                 Vector2 exitOffset = controller.GetCameraYawPitch(true) - controller.GetCameraYawPitch(false);
-                yield return BlendYawPitchAndAimRotation(controller, exitOffset, Vector2.zero, Mathf.Max(0.01f, returnDuration), returnCurve, false, aimTransform, aimTransform != null ? aimTransform.rotation : Quaternion.identity, aimStart, returnFramingState);
+                yield return BlendYawPitchAndAimRotation(controller, exitOffset, Vector2.zero, Mathf.Max(0.01f, returnDuration), returnCurve, false, aimTransform, aimTransform != null ? aimTransform.rotation : Quaternion.identity, aimOrigin, returnFramingState);
                 // After blending the offset to zero, it is cleared, so the controller stops
                 // applying a stored offset.
                 controller.ClearCameraRotationOffset();
@@ -576,8 +581,10 @@ public class ChapelEntranceTrigger : MonoBehaviour
     private IEnumerator ReorientTransformCamera(Transform targetRoot)
     {
         Quaternion startRotation = targetRoot.rotation;
-        Quaternion targetRotation = BuildTargetRotation(startRotation, targetRoot);
-        _originTransformRotation = startRotation;
+        // As with the controller, an entry during the previous turn or its return keeps its origin.
+        Quaternion originRotation = _reorientActive && _reorientTransformRoot == targetRoot ? _originTransformRotation : startRotation;
+        Quaternion targetRotation = BuildTargetRotation(originRotation, targetRoot);
+        _originTransformRotation = originRotation;
         _reorientTransformRoot = targetRoot;
         _reorientAimTransform = null;
         _originFraming = null;
@@ -600,7 +607,7 @@ public class ChapelEntranceTrigger : MonoBehaviour
             else if (returnDelay > 0f) yield return new WaitForSeconds(returnDelay);
             // Starts from the live rotation, so any change during the hold blends back instead of
             // snapping.
-            yield return BlendTransformRotation(targetRoot, targetRoot.rotation, startRotation, Mathf.Max(0.01f, returnDuration), returnCurve);
+            yield return BlendTransformRotation(targetRoot, targetRoot.rotation, originRotation, Mathf.Max(0.01f, returnDuration), returnCurve);
 
         }
 
@@ -620,6 +627,9 @@ public class ChapelEntranceTrigger : MonoBehaviour
     private CameraFramingState CaptureCameraFraming(Transform aimTransform)
     {
         CameraFramingState state = new CameraFramingState();
+        // While a previous turn or its return still runs, its framing holds the values from before
+        // it, so the relative targets build on those and not on the changed camera.
+        CameraFramingState origin = _reorientActive ? _originFraming : null;
 
         // A camera is resolved only when the FOV or a Dutch offset above 0.0001 degrees is needed;
         // Camera.main is kept only when no CinemachineCamera is found.
@@ -650,7 +660,7 @@ public class ChapelEntranceTrigger : MonoBehaviour
             state.HasDutch = true;
             state.StartDutch = state.CinemachineCamera.Lens.Dutch;
             // Dutch is relative: a z of 5 on a starting Dutch of 2 targets 7.
-            state.TargetDutch = state.StartDutch + cameraAimRotationOffsetXYZ.z;
+            state.TargetDutch = (origin != null && origin.HasDutch ? origin.StartDutch : state.StartDutch) + cameraAimRotationOffsetXYZ.z;
         }
 
         if (adjustCameraFollowOffset)
@@ -663,7 +673,7 @@ public class ChapelEntranceTrigger : MonoBehaviour
                 // Relative mode adds to the current offset; otherwise targetFollowOffset replaces
                 // it.
                 state.TargetFollowOffset = useRelativeFollowOffset
-                    ? state.StartFollowOffset + targetFollowOffset
+                    ? (origin != null && origin.HasFollowOffset ? origin.StartFollowOffset : state.StartFollowOffset) + targetFollowOffset
                     : targetFollowOffset;
             }
         }
@@ -673,7 +683,7 @@ public class ChapelEntranceTrigger : MonoBehaviour
             state.AimTransform = aimTransform;
             state.HasAimLocalPosition = true;
             state.StartAimLocalPosition = aimTransform.localPosition;
-            state.TargetAimLocalPosition = state.StartAimLocalPosition + cameraAimLocalPositionOffset;
+            state.TargetAimLocalPosition = (origin != null && origin.HasAimLocalPosition ? origin.StartAimLocalPosition : state.StartAimLocalPosition) + cameraAimLocalPositionOffset;
         }
 
         // Registers which properties this trigger now drives, so other owners and the return path
@@ -1067,16 +1077,16 @@ public class ChapelEntranceTrigger : MonoBehaviour
     }
 
     /// <summary>
-    /// Restores any previous shake before capturing a new base, so the old offset is never taken as
-    /// the base.
+    /// Restores any previous shake on its own target before capturing a new base, so the old
+    /// offset is never taken as the base; with no shake running there is nothing to restore.
     /// </summary>
     private void StartCameraShake(float intensity, float duration)
     {
         if (shakeOnlyOnce && _shakeHasPlayed) return;
+        RestoreShakeTarget();
         ResolveShakeTarget();
         if (_shakeTarget == null) { Warn("Camera shake skipped: no safe camera target found."); return; }
 
-        RestoreShakeTarget();
         _activeShakeIntensity = intensity;
         _activeShakeDuration = duration;
         _shakeTimer = 0f;
@@ -1311,6 +1321,9 @@ public class ChapelEntranceTrigger : MonoBehaviour
             {
                 direction.Normalize();
                 float yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
+                // Whole turns are added so the blend from the start yaw, which may lie outside
+                // -180..180, takes the short way.
+                yaw += 360f * Mathf.RoundToInt((start.x - yaw) / 360f);
                 // StarterAssets pitch is inverted: cameraTarget < 0 => look UP, > 0 => look DOWN.
                 float pitch = -Mathf.Asin(Mathf.Clamp(direction.y, -1f, 1f)) * Mathf.Rad2Deg;
                 target = new Vector2(yaw, pitch);

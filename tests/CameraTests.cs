@@ -230,6 +230,29 @@ public class CameraTests : World
         Assert.Equal(2f, Walk(), 1);
     }
 
+    [Fact]
+    public void J37_entering_again_while_the_return_blends_does_not_stack_the_change()
+    {
+        Host.Build(() =>
+        {
+            Rig();
+            Box<CameraPullbackTrigger>(6f, 2f, ("adjustDutch", true), ("transitionDuration", 0.5f));
+        });
+        Run(0.1f);
+        MoveTo(6f);
+        Run(0.6f);
+        MoveTo(0f);
+        Run(0.4f); // half way back
+        MoveTo(6f);
+        Run(0.6f);
+        Near(BaseOffset + new Vector3(0f, 6f, -10f), follow.FollowOffset);
+        Assert.Equal(8f, vcam.Lens.Dutch, 3);
+        MoveTo(0f);
+        Run(1.1f);
+        Near(BaseOffset, follow.FollowOffset);
+        Assert.Equal(0f, vcam.Lens.Dutch, 3);
+    }
+
     bool withController = true;
     GiantEyeController eye;
     AudioSource music;
@@ -374,6 +397,49 @@ public class CameraTests : World
         Run(1.5f);
         Near(Vector2.zero, tpc.GetCameraYawPitch(true));
         Assert.Equal(2f, Walk(), 1);
+    }
+
+    [Fact]
+    public void J38_entering_again_while_the_camera_returns_keeps_the_first_view_as_origin()
+    {
+        Chapel(("rotationOffset", new Vector2(0f, -20f)), ("useLookAtTarget", false), ("transitionDuration", 0.5f),
+            ("adjustCameraFollowOffset", true), ("useRelativeFollowOffset", true), ("targetFollowOffset", new Vector3(0f, 2f, -2f)));
+        MoveTo(10f);
+        Run(0.6f);
+        Near(new Vector2(0f, -20f), tpc.GetCameraYawPitch(true));
+        MoveTo(0f);
+        Run(0.4f); // half way back
+        MoveTo(10f);
+        Run(0.6f);
+        Near(new Vector2(0f, -20f), tpc.GetCameraYawPitch(true));
+        Near(BaseOffset + new Vector3(0f, 2f, -2f), follow.FollowOffset);
+        MoveTo(0f);
+        Run(1.1f);
+        Near(Vector2.zero, tpc.GetCameraYawPitch(true));
+        Near(BaseOffset, follow.FollowOffset);
+    }
+
+    [Fact]
+    public void J38_a_yaw_beyond_180_turns_the_short_way_to_the_target()
+    {
+        Chapel(("rotationOffset", Vector2.zero));
+        tpc.SetCameraYawPitch(350f, 0f);
+        MoveTo(10f);
+        Run(0.6f); // mid-turn
+        Assert.InRange(tpc.GetCameraYawPitch(true).x, 350f, 360.01f);
+        Run(1f);
+        Near(new Vector2(360f, -45f), tpc.GetCameraYawPitch(true));
+    }
+
+    [Fact]
+    public void J38_impact_shake_on_an_undriven_camera_keeps_it_in_place()
+    {
+        withController = false;
+        Chapel(("reorientCamera", false));
+        MoveTo(10f);
+        Assert.Equal(1, Count("impact"));
+        Run(0.5f); // the shake is over
+        Near(new Vector3(0f, 2f, -4f), cam.transform.position);
     }
 
     [Fact]
