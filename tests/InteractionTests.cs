@@ -288,6 +288,21 @@ public class InteractionTests : World
     }
 
     [Fact]
+    public void The_tagged_player_under_a_container_is_measured_and_its_own_collider_never_blocks_the_sight()
+    {
+        var level = Obj("Level", null, new Vector3(20f, 0f, 20f));
+        var player = World.Player(Vector3.zero); // with its CharacterController
+        player.transform.SetParent(level.transform, true);
+        var gi = Interactable(new Vector3(0f, 1f, 2f), ("requireLineOfSight", true));
+        int interacts = 0;
+        gi.onInteract.AddListener(() => interacts++);
+        Run(0.1f);
+        Assert.True(PromptShown(gi));
+        PressE();
+        Assert.Equal(1, interacts);
+    }
+
+    [Fact]
     public void Legacy_trigger_mode_and_interact_on_enter()
     {
         var player = Player(new Vector3(0f, 0f, 8f));

@@ -417,6 +417,11 @@ namespace Interaction
         {
             _hasInteracted = false;
             _promptSuppressedUntilExit = false;
+            // A once-only interaction left the shared list while the player stayed in range.
+            if (_inRange && !InRange.Contains(this))
+            {
+                InRange.Add(this);
+            }
         }
 
         private Transform InteractionOrigin => interactionOrigin != null ? interactionOrigin : transform;
@@ -446,9 +451,10 @@ namespace Interaction
             GameObject playerObject = FindPlayerByTag();
             if (playerObject != null)
             {
-                // The root is stored because the tagged object may be a child, and the distance,
-                // line of sight and player lock are all measured against the top of the hierarchy.
-                _player = playerObject.transform.root != null ? playerObject.transform.root : playerObject.transform;
+                // The tagged object itself is stored, not its root, which may be a scene container
+                // holding the player: the distance, line of sight and player lock are all measured
+                // against the player.
+                _player = playerObject.transform;
                 return _player;
             }
 
@@ -489,10 +495,12 @@ namespace Interaction
                 return true;
             }
 
-            // The ray stops 0.1 short of the player so the player's own collider at the end point
-            // does not count as a blocker. Below 0.05 apart the two points are treated as touching
-            // and the check passes without a ray.
-            return !Physics.Raycast(originPos, direction / distance, distance - 0.1f, lineOfSightMask, QueryTriggerInteraction.Ignore);
+            // The ray stops 0.1 short of the player's position, and a first hit on the player's own
+            // collider means the ray reached the player, so that collider never counts as a
+            // blocker. Below 0.05 apart the two points are treated as touching and the check
+            // passes without a ray.
+            return !Physics.Raycast(originPos, direction / distance, out RaycastHit hit, distance - 0.1f, lineOfSightMask, QueryTriggerInteraction.Ignore)
+                || (_player != null && hit.transform.IsChildOf(_player));
         }
 
         private void ShowInteractionMessage()
@@ -752,7 +760,7 @@ namespace Interaction
             }
 
             _triggerOverlapCount++;
-            _player = other.transform.root != null ? other.transform.root : other.transform;
+            _player = other.transform;
         }
 
         private void OnTriggerExit(Collider other)
