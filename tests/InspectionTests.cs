@@ -154,6 +154,21 @@ public class InspectionTests : World
     }
 
     [Fact]
+    public void A_camera_behind_the_player_sees_past_the_players_own_collider_but_not_past_a_wall()
+    {
+        Scene();
+        Host.Build(() => Add<CharacterController>(player, ("center", new Vector3(0f, 1f, 0f))));
+        cam.transform.position = new Vector3(0f, 1.6f, -2f); // the ray to the painting crosses the player
+        Run(0.1f);
+        Assert.True(PromptShown);
+
+        var wall = Obj("Wall", null, new Vector3(0f, 1.5f, 1.5f));
+        Add<BoxCollider>(wall, ("size", new Vector3(3f, 3f, 0.2f)));
+        Run(0.1f);
+        Assert.False(PromptShown); // between the player and the painting
+    }
+
+    [Fact]
     public void Vcam_mode_gives_the_inspection_camera_priority_and_puts_it_to_rest_after_the_blend()
     {
         Scene(direct: false);

@@ -318,9 +318,18 @@ namespace Interaction
         {
             // The ray stops 5 cm short of the painting's centre. Any hit on the painting's own
             // transform or a child of it counts as visible. If nothing is hit at all, the painting
-            // also counts as visible, so a painting with no collider is never rejected.
-            if (!Physics.Raycast(origin, dir, out var hit, dist - 0.05f, occlusionMask, QueryTriggerInteraction.Ignore))
-                return false;
+            // also counts as visible, so a painting with no collider is never rejected. The
+            // player's own collider (a camera behind the player) is no blocker: the ray goes on
+            // from just inside it, where that collider is no longer hit.
+            RaycastHit hit;
+            float start = 0f;
+            do
+            {
+                if (!Physics.Raycast(origin + dir * start, dir, out hit, dist - 0.05f - start, occlusionMask, QueryTriggerInteraction.Ignore))
+                    return false;
+                start += hit.distance + 0.01f;
+            }
+            while (player != null && hit.transform.IsChildOf(player));
             Transform t = hit.transform;
             var paintingTransform = painting.transform;
             // Walk up the parents of the hit collider, so a collider on a nested child still
@@ -816,9 +825,12 @@ namespace Interaction
             {
                 var state = _playerRendererStates[i];
                 if (state.renderer == null) continue;
-                // Putting the shared materials back drops the transparent instances. This resets
-                // the surface settings and alpha together.
+                // Putting the shared materials back drops the transparent instances, which are then
+                // destroyed. This resets the surface settings and alpha together.
+                var instances = state.renderer.sharedMaterials;
                 state.renderer.sharedMaterials = state.originalMaterials;
+                foreach (var mat in instances)
+                    if (mat != null && System.Array.IndexOf(state.originalMaterials, mat) < 0) Destroy(mat);
                 state.renderer.enabled = state.wasEnabled;
             }
             _playerRendererStates.Clear();
