@@ -330,6 +330,17 @@ public class InspectionTests : World
     }
 
     [Fact]
+    public void Ending_switches_the_grounds_child_renderers_to_Memory_with_the_ground()
+    {
+        EndingScene();
+        Host.Build(() => Add<MeshRenderer>(Obj("GroundTile", ground.transform)));
+        ending.StartEndingSequence();
+        Run(5f); // the propagation has started at 3 s and reached the rocks
+        Assert.Equal("Memory", Layer("Rock1"));
+        Assert.Equal("Memory", Layer("GroundTile"));
+    }
+
+    [Fact]
     public void Ending_runs_once_holds_trauma_at_zero_and_keeps_the_player_locked_after_the_inspection_returns()
     {
         EndingScene();

@@ -430,8 +430,14 @@ namespace Interaction
 
         private IEnumerator FadeOutEndingMusic(float duration)
         {
-            // Also exits when the clip ended on its own, leaving the created GameObject in place.
-            if (_musicAudioSource == null || !_musicAudioSource.isPlaying) yield break;
+            if (_musicAudioSource == null) yield break;
+            // A clip that ended on its own needs no fade, but its GameObject is still destroyed.
+            if (!_musicAudioSource.isPlaying)
+            {
+                Destroy(_musicAudioSource.gameObject);
+                _musicAudioSource = null;
+                yield break;
+            }
 
             float startVol = _musicAudioSource.volume;
             float dur = Mathf.Max(0.1f, duration);
@@ -467,7 +473,7 @@ namespace Interaction
 
         /// <summary>
         /// Only the layer of each GameObject is changed; children are reached because every active
-        /// enabled renderer is listed on its own.
+        /// enabled renderer is listed on its own, and the ground's renderers with the ground.
         /// </summary>
         private IEnumerator RunMemoryLayerPropagation(GameObject playerObj)
         {
@@ -484,12 +490,22 @@ namespace Interaction
             if (groundObject != null)
             {
                 groundObject.layer = memoryLayer;
+                // The ground's children are left out of the sorted list below, so their renderers
+                // switch layer here with it.
+                Renderer[] groundRenderers = groundObject.GetComponentsInChildren<Renderer>(true);
+                for (int i = 0; i < groundRenderers.Length; i++)
+                {
+                    if (groundRenderers[i] != null)
+                    {
+                        groundRenderers[i].gameObject.layer = memoryLayer;
+                    }
+                }
+
                 if (groundMemoryMaterial != null)
                 {
                     // A copy of the material is created so fading the ground color does not modify
                     // the shared asset.
                     Material runtimeMat = new Material(groundMemoryMaterial);
-                    Renderer[] groundRenderers = groundObject.GetComponentsInChildren<Renderer>(true);
                     for (int i = 0; i < groundRenderers.Length; i++)
                     {
                         if (groundRenderers[i] != null)
