@@ -308,16 +308,15 @@ namespace Progression
                 return;
             }
 
-            // The profile overload takes precedence; the font, duration and offset fields are used
-            // alone only when no profile is set.
+            // The profile overload takes precedence with the profile's duration and offset; the
+            // font override still wins over its font. The duration and offset fields are used only
+            // when no profile is set.
             if (obtainedMessageProfile != null)
             {
                 FragmentMessageOverlay.Show(
                     obtainedMessage,
                     obtainedMessageProfile,
-                    obtainedMessageFontOverride,
-                    obtainedMessageDuration,
-                    obtainedMessageScreenYOffset);
+                    obtainedMessageFontOverride);
             }
             else
             {
