@@ -436,6 +436,10 @@ public class TraumaManager : MonoBehaviour
     private Vector3 _shakePosCurrent = Vector3.zero;
     private Quaternion _shakeRotCurrent = Quaternion.identity;
     private Vector3 _shakePosVelocity = Vector3.zero;
+    // Pose de la caméra avant / après le shake de la frame précédente, pour le retirer ensuite
+    private Transform _shakenCamera;
+    private Vector3 _unshakenCamPos, _shakenCamPos;
+    private Quaternion _unshakenCamRot, _shakenCamRot;
 
     void Awake()
     {
@@ -797,6 +801,15 @@ public class TraumaManager : MonoBehaviour
         if (mainCam == null) return;
 
         Transform camTransform = mainCam.transform;
+
+        // Retire le shake de la frame précédente là où aucun autre script n'a réécrit la pose
+        // depuis ; sinon les décalages s'additionneraient d'une frame à l'autre.
+        if (camTransform == _shakenCamera)
+        {
+            if (camTransform.position == _shakenCamPos) camTransform.position = _unshakenCamPos;
+            if (camTransform.rotation == _shakenCamRot) camTransform.rotation = _unshakenCamRot;
+        }
+        _shakenCamera = null;
         
         if (IsBeingWatched && !IsFrozen)
         {
@@ -837,10 +850,15 @@ public class TraumaManager : MonoBehaviour
         // Application additive sur la caméra
         if (_shakePosCurrent.sqrMagnitude > 0.000001f || Quaternion.Angle(_shakeRotCurrent, Quaternion.identity) > 0.01f)
         {
+            _shakenCamera = camTransform;
+            _unshakenCamPos = camTransform.position;
+            _unshakenCamRot = camTransform.rotation;
             // The offset is expressed in camera space, so X and Y stay screen-relative.
             camTransform.position += camTransform.rotation * _shakePosCurrent;
             // Application directe du delta local de micro-rotations sur la rotation actuelle de la caméra
             camTransform.rotation *= _shakeRotCurrent;
+            _shakenCamPos = camTransform.position;
+            _shakenCamRot = camTransform.rotation;
         }
     }
 

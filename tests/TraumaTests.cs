@@ -173,6 +173,22 @@ public class TraumaTests : World
         Assert.Empty(Host.Exceptions);
     }
 
+    [Fact]
+    public void The_shake_of_a_camera_no_script_moves_stays_around_its_pose_and_ends_on_it()
+    {
+        Trauma(("passiveTraumaRate", 0f), ("watchedTraumaRate", 0f));
+        var eye = Eye(Ahead);
+        for (int i = 0; i < 4; i++)
+        {
+            Run(1f);
+            Assert.InRange(Vector3.Distance(cam.transform.position, new Vector3(0f, 2f, -4f)), 0f, 0.03f);
+            Assert.InRange(Quaternion.Angle(cam.transform.rotation, Quaternion.identity), 0f, 1f);
+        }
+        eye.enabled = false;
+        Run(1f);
+        Assert.True(cam.transform.position == new Vector3(0f, 2f, -4f) && cam.transform.rotation == Quaternion.identity);
+    }
+
     // ---- J29: body eyes ----
     [Fact]
     public void Body_eyes_grow_on_the_bones_feet_first_with_trauma_and_hide_when_suppressed()
