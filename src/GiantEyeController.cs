@@ -570,7 +570,9 @@ public class GiantEyeController : MonoBehaviour
 
     void StopMadLoopAudio()
     {
-        if (audioSource == null)
+        // Only a source that holds the mad loop is faded out and stopped, so a loop that was never
+        // started leaves the volume of later one-shots and any other clip alone.
+        if (audioSource == null || loopMadSound == null || audioSource.clip != loopMadSound)
         {
             return;
         }

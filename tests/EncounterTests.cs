@@ -505,6 +505,25 @@ public class EncounterTests : World
     }
 
     [Fact]
+    public void GiantEye_calming_down_without_its_mad_loop_leaves_the_sources_volume_and_clip_alone()
+    {
+        var p = BuildEye(Vector3.zero, 0f, ("loopMadAudio", false));
+        Host.Step(Frame);
+        var ambient = AudioClip.OfSeconds("Ambient", 60f);
+        p.source.volume = 1f;
+        p.source.clip = ambient;
+        p.source.Play();
+        p.eye.SetMadMode(false); // never mad
+        Run(1.5f);
+        p.eye.ToggleMadMode(); // mad with no loop, then calm again
+        Run(0.5f);
+        p.eye.ToggleMadMode();
+        Run(1.5f);
+        Assert.True(p.source.isPlaying && p.source.clip == ambient);
+        Assert.Equal(1f, p.source.volume);
+    }
+
+    [Fact]
     public void GiantEye_looks_only_when_mad_in_range_in_sight_and_within_its_yaw_limit()
     {
         var player = Player(new Vector3(10f, 0f, 1f)); // 84° to the eye's right
