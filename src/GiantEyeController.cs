@@ -646,6 +646,7 @@ public class GiantEyeController : MonoBehaviour
         if (!_hasLaggedLookPosition)
         {
             _laggedLookPosition = playerPosition;
+            _lookLagVelocity = Vector3.zero;
             _hasLaggedLookPosition = true;
         }
 
