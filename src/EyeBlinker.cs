@@ -798,15 +798,13 @@ public class EyeBlinker : MonoBehaviour
     Quaternion _whispererFollowLocalRot = Quaternion.identity;
 
     /// <summary>
-    /// Traduit un vecteur en espace WORLD (vers le joueur) en espace LOCAL du viseur.
-    /// Utilisé quand le viseur n'a pas de parent.
+    /// Traduit un vecteur en espace WORLD (vers le joueur) dans l'espace où s'exprime la
+    /// localRotation du viseur. Utilisé quand le viseur n'a pas de parent : cet espace est alors
+    /// le monde lui-même (et non le repère du viseur, qui tourne avec la pupille).
     /// </summary>
     Vector3 LocalDirFromWorld(Vector3 directionVersJoueur)
     {
-        // Full matrix inverse; MultiplyVector ignores translation, so only rotation and scale
-        // apply to the direction.
-        Matrix4x4 worldToLocal = centreOeilViseur.localToWorldMatrix.inverse;
-        return worldToLocal.MultiplyVector(directionVersJoueur);
+        return directionVersJoueur;
     }
 
     // When this EyeBlinker is disabled/destroyed, make sure it's removed
