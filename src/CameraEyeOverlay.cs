@@ -59,6 +59,8 @@ public class CameraEyeOverlay : MonoBehaviour
     private bool _isDeathSequenceRunning = false;
     private Coroutine _deathSequenceCoroutine;
     private bool _visualsSuppressed;
+    // Invasion déclenchée par TriggerDeathInvasionNow : tenue sous le seuil jusqu'à ClearVisuals
+    private bool _forcedByDebug;
 
     void Awake()
     {
@@ -96,7 +98,8 @@ public class CameraEyeOverlay : MonoBehaviour
         float currentTrauma = TraumaManager.Instance != null ? TraumaManager.Instance.currentTrauma : 0f;
 
         // 1. Déclenchement en flux continu : uniquement si le Trauma atteint le seuil de déclenchement
-        if (currentTrauma >= triggerTraumaThreshold && !_visualsSuppressed)
+        // (ou si TriggerDeathInvasionNow l'a forcé)
+        if ((currentTrauma >= triggerTraumaThreshold || _forcedByDebug) && !_visualsSuppressed)
         {
             if (!_isDeathSequenceRunning)
             {
@@ -344,6 +347,7 @@ public class CameraEyeOverlay : MonoBehaviour
 
     public void ClearVisuals()
     {
+        _forcedByDebug = false;
         _isDeathSequenceRunning = false;
         if (_deathSequenceCoroutine != null)
         {
@@ -358,6 +362,7 @@ public class CameraEyeOverlay : MonoBehaviour
     /// </summary>
     public void TriggerDeathInvasionNow()
     {
+        _forcedByDebug = true;
         if (!_isDeathSequenceRunning)
         {
             _isDeathSequenceRunning = true;
