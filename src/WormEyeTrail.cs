@@ -229,7 +229,9 @@ public class WormEyeTrail : MonoBehaviour
         float now = Time.time;
 
         // 1. Purger les yeux instanciés expirés de la liste de contrôle de collision
-        _recentEyePositions.RemoveAll(p => (now - p.spawnTime) >= eyeLifetime);
+        // (un œil gelé vit au-delà de eyeLifetime : sa position reste tant qu'il existe)
+        _recentEyePositions.RemoveAll(p => (now - p.spawnTime) >= eyeLifetime
+            && !_spawnedTimedEyes.Exists(eye => eye != null && eye.hitPoint == p.position));
 
         int maxAttempts = 6;
         for (int attempt = 0; attempt < maxAttempts; attempt++)
