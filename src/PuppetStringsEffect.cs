@@ -84,6 +84,8 @@ public class PuppetStringsEffect : MonoBehaviour
 
     private readonly LineRenderer[] _lineRenderers = new LineRenderer[4];
     private GameObject _containerObj;
+    // Matériau créé ici faute de stringMaterial assigné ; détruit avec le composant
+    private Material _createdStringMaterial;
     /// <summary>
     /// Slots 0–3 are the left hand, right hand, left shoulder and right shoulder. The tug index and
     /// string index refer to these slots.
@@ -250,6 +252,7 @@ public class PuppetStringsEffect : MonoBehaviour
 
             stringMaterial = new Material(urpUnlitShader);
             stringMaterial.name = "PuppetString_Mat";
+            _createdStringMaterial = stringMaterial;
             
             // These properties set up alpha-blended transparency without depth writes, so the
             // faded sky end blends instead of occluding.
@@ -549,6 +552,18 @@ public class PuppetStringsEffect : MonoBehaviour
             else
             {
                 DestroyImmediate(_containerObj);
+            }
+        }
+
+        if (_createdStringMaterial != null)
+        {
+            if (Application.isPlaying)
+            {
+                Destroy(_createdStringMaterial);
+            }
+            else
+            {
+                DestroyImmediate(_createdStringMaterial);
             }
         }
     }
