@@ -63,7 +63,7 @@ public class AmbientTests : World
         return cam;
     }
 
-    // ── J10 ──
+    // ── SablierController ──
     [Fact]
     public void Hourglass_drains_then_flips_about_z_and_restarts()
     {
@@ -102,7 +102,7 @@ public class AmbientTests : World
         Assert.False(trail.HasFloat("CollisionHeight")); // no lower bulb: no collision plane
     }
 
-    // ── J11 ──
+    // ── FoliageWindController ──
     [Fact]
     public void Wind_controller_sets_the_global_wind_each_frame_and_zero_when_disabled()
     {
@@ -128,7 +128,7 @@ public class AmbientTests : World
         Assert.Equal(0.0001f, v.z, 5);
     }
 
-    // ── J12 ──
+    // ── FallingLeaf ──
     [Fact]
     public void Falling_leaf_falls_spins_fades_and_is_destroyed_at_its_lifetime()
     {
@@ -149,7 +149,7 @@ public class AmbientTests : World
         Assert.True(leaf == null);
     }
 
-    // ── J13 ──
+    // ── FallingLeafSpawner ──
     [Fact]
     public void Leaf_spawner_drops_copies_in_its_disc_up_to_its_cap()
     {
@@ -171,7 +171,7 @@ public class AmbientTests : World
         Assert.Equal(3, Object.FindObjectsByType<FallingLeaf>().Length); // a freed slot is refilled
     }
 
-    // ── J14 ──
+    // ── TreeFoliageWindAndLeaves ──
     [Fact]
     public void Tree_welds_its_leaf_islands_once_per_mesh_and_drops_leaves_from_their_centres()
     {
@@ -237,7 +237,7 @@ public class AmbientTests : World
         Assert.Equal(shown, tree.GetComponent<MeshFilter>().sharedMesh.vertices);
     }
 
-    // ── J15 ──
+    // ── GrassPatch ──
     [Fact]
     public void Grass_patch_sways_blade_tips_within_its_strength_and_keeps_the_roots()
     {
@@ -308,7 +308,7 @@ public class AmbientTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ── J16 ──
+    // ── InteractiveGrassBlade ──
     [Fact]
     public void Grass_blade_bends_its_tip_by_the_world_wind_and_keeps_its_root()
     {
@@ -345,7 +345,7 @@ public class AmbientTests : World
         Assert.Equal(1f, tip.y, 4);
     }
 
-    // ── J17 ──
+    // ── PainterlyMaterialRandomizer ──
     [Fact]
     public void Painterly_randomizer_assigns_its_seeded_pick_on_awake()
     {
@@ -378,7 +378,7 @@ public class AmbientTests : World
         Assert.Same(picks[0], kids[0].GetComponent<Renderer>().sharedMaterial);
     }
 
-    // ── J20 ──
+    // ── NearCameraOccluder + NearCameraOcclusionManager ──
     [Fact]
     public void Occluder_fades_its_object_near_the_camera_and_restores_it_when_disabled()
     {
@@ -497,7 +497,7 @@ public class AmbientTests : World
         Assert.True(float.IsNaN(Fade(bush))); // still the newer manager's, not its own pass
     }
 
-    // ── J21 ──
+    // ── RainController ──
     [Fact]
     public void Rain_builds_on_enable_follows_the_player_and_stops_smoothly()
     {

@@ -65,7 +65,7 @@ public class CameraTests : World
     static void Near(Vector2 expected, Vector2 actual) => Near((Vector3)expected, (Vector3)actual);
 
     [Fact]
-    public void J36_baseline_captures_the_rig_tells_owners_and_restores()
+    public void Baseline_captures_the_rig_tells_owners_and_restores()
     {
         Host.Build(() => Rig());
         vcam.Lens = new LensSettings { FieldOfView = 50f, Dutch = 2f };
@@ -109,7 +109,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J36_baseline_is_retaken_in_a_new_scene_and_absent_without_a_follow()
+    public void Baseline_is_retaken_in_a_new_scene_and_absent_without_a_follow()
     {
         Host.Build(() => Rig());
         CameraRigBaseline.EnsureCaptured();
@@ -127,7 +127,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J37_pullback_blends_out_tilts_and_returns_to_the_baseline()
+    public void Pullback_blends_out_tilts_and_returns_to_the_baseline()
     {
         Host.Build(() =>
         {
@@ -167,7 +167,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J37_leaving_a_box_leaves_alone_the_channels_another_box_still_holds()
+    public void Pullback_leaving_a_box_leaves_alone_the_channels_another_box_still_holds()
     {
         Host.Build(() =>
         {
@@ -196,7 +196,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J37_delayed_return_once_only_locks_and_forced_reset()
+    public void Pullback_delayed_return_once_only_locks_and_forced_reset()
     {
         Host.Build(() =>
         {
@@ -231,7 +231,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J37_entering_again_while_the_return_blends_does_not_stack_the_change()
+    public void Pullback_entering_again_while_the_return_blends_does_not_stack_the_change()
     {
         Host.Build(() =>
         {
@@ -284,7 +284,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_chapel_beat_runs_on_first_entry_and_the_camera_returns_on_exit()
+    public void Chapel_beat_runs_on_first_entry_and_the_camera_returns_on_exit()
     {
         Chapel(("overridePlayerSpeed", true), ("targetMoveSpeed", 1f), ("targetSprintSpeed", 1.5f));
         MoveTo(10f);
@@ -328,7 +328,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_once_only_without_return_keeps_the_angle_and_ignores_reentry()
+    public void Chapel_once_only_without_return_keeps_the_angle_and_ignores_reentry()
     {
         Chapel(("returnCameraOnExit", false), ("rotationOffset", Vector2.zero), ("transitionDuration", 0.2f));
         MoveTo(10f);
@@ -342,7 +342,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_temporary_stop_locks_then_releases_on_its_timer_or_on_exit()
+    public void Chapel_temporary_stop_locks_then_releases_on_its_timer_or_on_exit()
     {
         Chapel(("stopPlayerOnEnter", true), ("playerStopDuration", 1f), ("allowCameraLookWhileStopped", false),
             ("reorientCamera", false));
@@ -367,7 +367,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_temporary_offset_mode_leaves_the_base_and_clears_the_offset()
+    public void Chapel_temporary_offset_mode_leaves_the_base_and_clears_the_offset()
     {
         Chapel(("keepNewAngleAfterTransition", false), ("rotationOffset", Vector2.zero));
         tpc.SetCameraYawPitch(20f, 0f);
@@ -381,7 +381,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_forced_reset_mid_turn_puts_angle_framing_speed_and_locks_back()
+    public void Chapel_forced_reset_mid_turn_puts_angle_framing_speed_and_locks_back()
     {
         Chapel(("overridePlayerSpeed", true), ("targetMoveSpeed", 1f), ("adjustCameraFov", true),
             ("lockPlayerDuringTransition", true));
@@ -400,7 +400,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_entering_again_while_the_camera_returns_keeps_the_first_view_as_origin()
+    public void Chapel_entering_again_while_the_camera_returns_keeps_the_first_view_as_origin()
     {
         Chapel(("rotationOffset", new Vector2(0f, -20f)), ("useLookAtTarget", false), ("transitionDuration", 0.5f),
             ("adjustCameraFollowOffset", true), ("useRelativeFollowOffset", true), ("targetFollowOffset", new Vector3(0f, 2f, -2f)));
@@ -420,7 +420,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_a_yaw_beyond_180_turns_the_short_way_to_the_target()
+    public void Chapel_a_yaw_beyond_180_turns_the_short_way_to_the_target()
     {
         Chapel(("rotationOffset", Vector2.zero));
         tpc.SetCameraYawPitch(350f, 0f);
@@ -432,7 +432,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_impact_shake_on_an_undriven_camera_keeps_it_in_place()
+    public void Chapel_impact_shake_on_an_undriven_camera_keeps_it_in_place()
     {
         withController = false;
         Chapel(("reorientCamera", false));
@@ -443,7 +443,7 @@ public class CameraTests : World
     }
 
     [Fact]
-    public void J38_without_a_controller_the_root_turns_and_returns_after_its_delay()
+    public void Chapel_without_a_controller_the_root_turns_and_returns_after_its_delay()
     {
         var camRoot = new GameObject("CameraRoot").transform;
         withController = false;

@@ -10,7 +10,7 @@ public class EncounterTests : World
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, $"expected {expected}, got {actual}");
     static void Same(Color expected, Color actual) => Assert.True(expected == actual, $"expected {expected}, got {actual}");
 
-    // ---- J18 MusicTrigger ----
+    // ---- MusicTrigger ----
 
     [Fact]
     public void MusicTrigger_plays_its_clip_once_when_the_player_walks_in_then_goes_after_it()
@@ -104,7 +104,7 @@ public class EncounterTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ---- J19 MemoryObjectTransition ----
+    // ---- MemoryObjectTransition ----
 
     static (GameObject prefab, Material shared) Column(string shaderName, params string[] properties)
     {
@@ -194,7 +194,7 @@ public class EncounterTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ---- J22 AvoidanceField + AvoidanceTarget ----
+    // ---- AvoidanceField + AvoidanceTarget ----
 
     [Fact]
     public void AvoidanceField_slides_targets_away_from_the_player_and_home_again()
@@ -258,7 +258,7 @@ public class EncounterTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ---- J23 PuppetStringsEffect ----
+    // ---- PuppetStringsEffect ----
 
     static GameObject Figure(out Transform[] bones, params string[] boneNames)
     {
@@ -368,7 +368,7 @@ public class EncounterTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ---- J24 TimedEye ----
+    // ---- TimedEye ----
 
     [Fact]
     public void TimedEye_rises_out_of_the_ground_holds_sinks_and_goes()
@@ -406,7 +406,7 @@ public class EncounterTests : World
         Assert.True(go == null);
     }
 
-    // ---- J25 GiantEyeController ----
+    // ---- GiantEyeController ----
 
     static readonly Vector3 UpperClosed = new Vector3(0f, 0.2f, 1f), UpperOpen = new Vector3(0f, 1.1f, 1f);
     static readonly Vector3 LowerClosed = new Vector3(0f, -0.2f, 1f), LowerOpen = new Vector3(0f, -1.1f, 1f);

@@ -44,7 +44,7 @@ public class InteractionTests : World
 
     static TMP_FontAsset Font(string name) => new TMP_FontAsset { name = name, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
 
-    // ---- J39 InteractionPromptUI ----
+    // ---- InteractionPromptUI ----
 
     [Fact]
     public void Prompt_builds_a_bottom_centre_pill_hidden_until_shown()
@@ -97,7 +97,7 @@ public class InteractionTests : World
         Assert.Same(profileFont, prompt.label.font);
     }
 
-    // ---- J40 FragmentMessageOverlay ----
+    // ---- FragmentMessageOverlay ----
 
     [Fact]
     public void Overlay_message_fades_in_holds_and_fades_out()
@@ -151,7 +151,7 @@ public class InteractionTests : World
         Assert.Equal(1f, MessageGroup.alpha);
     }
 
-    // ---- J41 InteractionUIManager ----
+    // ---- InteractionUIManager ----
 
     [Fact]
     public void Manager_shows_a_timed_message_with_profile_and_overrides()
@@ -195,7 +195,7 @@ public class InteractionTests : World
         Assert.Same(dehuti, MessageLabel.font);
     }
 
-    // ---- J42 GenericInteractable ----
+    // ---- GenericInteractable ----
 
     [Fact]
     public void Interactable_prompts_in_range_and_E_interacts_with_cooldown_and_message()
@@ -384,7 +384,7 @@ public class InteractionTests : World
         Assert.True(controller.enabled);
     }
 
-    // ---- J53 Dream food ----
+    // ---- Dream food ----
 
     static TraumaManager Trauma(float current, bool withGauge = true)
     {

@@ -13,7 +13,7 @@ using VallaRel.SceneTransition;
 using VallaRel.UI;
 using Xunit;
 
-// J1–J9: the boot sequence, the scene transition, the audio fader and the main menu.
+// The boot sequence, the scene transition, the audio fader and the main menu.
 public class MenuTests : World
 {
     BootSequenceManager boot;

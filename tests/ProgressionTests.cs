@@ -40,7 +40,7 @@ public class ProgressionTests : World
         return Add<MeshRenderer>(painting);
     }
 
-    // ------------------------------------------------------------ J43 PaintingInspectable
+    // ------------------------------------------------------------ PaintingInspectable
 
     [Fact]
     public void Painting_registers_itself_and_frames_the_inspection_camera()
@@ -106,7 +106,7 @@ public class ProgressionTests : World
         Assert.False(inspectable.isRevealed);
     }
 
-    // ------------------------------------------------------------ J46 GameProgressionManager
+    // ------------------------------------------------------------ GameProgressionManager
 
     [Fact]
     public void Manager_keeps_each_fragment_state_and_raises_each_delivery_once()
@@ -189,7 +189,7 @@ public class ProgressionTests : World
         Assert.Equal(1, called);
     }
 
-    // ------------------------------------------------------------ J47 FragmentObjective
+    // ------------------------------------------------------------ FragmentObjective
 
     [Fact]
     public void Touching_a_fragment_obtains_it_shows_the_hint_and_hides_the_pickup()
@@ -261,7 +261,7 @@ public class ProgressionTests : World
         Assert.Equal(1, reArmed);
     }
 
-    // ------------------------------------------------------------ J48 LobbyCheckpoint
+    // ------------------------------------------------------------ LobbyCheckpoint
 
     [Fact]
     public void Checkpoint_records_the_respawn_point_shows_the_objective_once_and_delivers()
@@ -304,7 +304,7 @@ public class ProgressionTests : World
         Assert.Equal(new Vector3(0f, 0f, 1f), player.transform.position);
     }
 
-    // ------------------------------------------------------------ J49 MainPaintingProgress, J50 MainPaintingMessage
+    // ------------------------------------------------------------ MainPaintingProgress, MainPaintingMessage
 
     static MainPaintingProgress MainPainting(GameObject painting, GameObject[] pieces, Material incomplete, Material completed, TMP_Text text, params (string, object)[] fields)
     {
@@ -403,7 +403,7 @@ public class ProgressionTests : World
         Assert.Equal("({2})", Hint());
     }
 
-    // ------------------------------------------------------------ J51 TutorialPromptTrigger
+    // ------------------------------------------------------------ TutorialPromptTrigger
 
     [Fact]
     public void Entering_the_prompt_box_shows_the_prompt_once_then_hides_it()
@@ -440,7 +440,7 @@ public class ProgressionTests : World
         Assert.Equal(1, shown);
     }
 
-    // ------------------------------------------------------------ J52 RespawnOnDeathBridge
+    // ------------------------------------------------------------ RespawnOnDeathBridge
 
     [Fact]
     public void Trauma_at_the_threshold_respawns_the_player_at_the_checkpoint_and_loses_the_carried_fragment()

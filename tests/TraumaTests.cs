@@ -55,7 +55,7 @@ public class TraumaTests : World
         return tm;
     }
 
-    // ---- J26: the gauge ----
+    // ---- TraumaManager: the gauge ----
     [Fact]
     public void Gauge_rises_faster_while_watched_scaled_clamped_shown_and_lockable()
     {
@@ -94,7 +94,7 @@ public class TraumaTests : World
         Assert.True(second == null && second.gameObject == null);
     }
 
-    // ---- J27: watchers and haunting ----
+    // ---- TraumaManager: watchers and haunting ----
     [Fact]
     public void Only_enemy_eyes_watch_and_a_whisperer_haunts_the_player_slower()
     {
@@ -145,7 +145,7 @@ public class TraumaTests : World
         Assert.False(voice.isPlaying);
     }
 
-    // ---- J28: screen effects ----
+    // ---- TraumaManager: screen effects ----
     [Fact]
     public void Watching_eyes_push_the_volume_effects_pixelate_and_shake_the_camera()
     {
@@ -189,7 +189,7 @@ public class TraumaTests : World
         Assert.True(cam.transform.position == new Vector3(0f, 2f, -4f) && cam.transform.rotation == Quaternion.identity);
     }
 
-    // ---- J29: body eyes ----
+    // ---- TraumaManager: body eyes ----
     [Fact]
     public void Body_eyes_grow_on_the_bones_feet_first_with_trauma_and_hide_when_suppressed()
     {
@@ -244,7 +244,7 @@ public class TraumaTests : World
         Assert.Equal(4, spine.childCount);
     }
 
-    // ---- J30: fear texts ----
+    // ---- TraumaManager: fear texts ----
     [Fact]
     public void Fear_texts_appear_around_the_watched_player_type_in_face_the_camera_and_fade_out()
     {
@@ -284,7 +284,7 @@ public class TraumaTests : World
         Assert.Empty(Object.FindObjectsByType<TextMeshProUGUI>());
     }
 
-    // ---- J31: whispers ----
+    // ---- TraumaManager: whispers ----
     [Fact]
     public void Whispers_fade_in_while_watched_and_out_to_a_pause_otherwise()
     {
@@ -326,7 +326,7 @@ public class TraumaTests : World
         Assert.True(voice.isPlaying && voice.volume > 0.5f); // the forced fade is over
     }
 
-    // ---- J32: EyeBlinker ----
+    // ---- EyeBlinker ----
     [Fact]
     public void Eye_opens_for_the_player_in_its_cone_blinks_follows_him_and_reports_watching()
     {
@@ -441,7 +441,7 @@ public class TraumaTests : World
         Assert.Equal(1, tm.ActiveWatchingEyesCount);
     }
 
-    // ---- J33: camera eyes ----
+    // ---- CameraEyeOverlay ----
     CameraEyeOverlay Overlay(int count)
     {
         var prefab = Prefab("CameraEye");
@@ -507,7 +507,7 @@ public class TraumaTests : World
         Assert.True(overlay.HasActiveCameraEyes);
     }
 
-    // ---- J34: worm trail ----
+    // ---- WormEyeTrail ----
     [Fact]
     public void Worm_crawls_its_path_dropping_eyes_on_the_ground_and_halts_while_one_faces_the_camera()
     {
@@ -547,7 +547,7 @@ public class TraumaTests : World
         Assert.Empty(Host.Exceptions);
     }
 
-    // ---- J35: intro ----
+    // ---- IntroManager ----
     IntroManager Intro(out StarterAssets.ThirdPersonController controller, out PlayerInput input, out int[] finished)
     {
         controller = Add<StarterAssets.ThirdPersonController>(player);
