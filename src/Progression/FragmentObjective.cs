@@ -8,7 +8,7 @@ using UnityEngine.InputSystem;
 namespace Progression
 {
     /// <summary>
-    /// PHASE 5: A world fragment pickup. The player collects the fragment (touch
+    /// A world fragment pickup. The player collects the fragment (touch
     /// it, or press the interact key while in range). By default this only obtains
     /// the fragment in GameProgressionManager (pending delivery to the main painting)
     /// and shows a short hint message; in legacy mode the fragment is completed
