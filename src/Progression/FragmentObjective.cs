@@ -28,7 +28,7 @@ namespace Progression
         public GameProgressionManager manager;
 
         [Header("Delivery model")]
-        [Tooltip("ON (recommended): picking this up only OBTAINS it (pending). It is installed into the main lobby painting later, when the player interacts with that painting.\nOFF: legacy quick-test behavior Ã¢â‚¬â€\u009D the fragment is delivered/completed immediately.")]
+        [Tooltip("ON (recommended): picking this up only OBTAINS it (pending). It is installed into the main lobby painting later, when the player interacts with that painting.\nOFF: legacy quick-test behavior — the fragment is delivered/completed immediately.")]
         public bool requireDeliveryToMainPainting = true;
 
         [Header("Collection")]
@@ -78,7 +78,7 @@ namespace Progression
         [Tooltip("Raised when the fragment is picked up (obtained or, in legacy mode, completed).")]
         public UnityEvent onCollected;
 
-        [Tooltip("Raised if this fragment starts already-collected (obtained or delivered Ã¢â‚¬â€\u009D carried over).")]
+        [Tooltip("Raised if this fragment starts already-collected (obtained or delivered — carried over).")]
         public UnityEvent onAlreadyCollected;
 
         [Tooltip("Raised right after the obtained hint message is shown.")]
