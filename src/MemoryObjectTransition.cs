@@ -209,15 +209,15 @@ public class MemoryObjectTransition : MonoBehaviour
         float timer = 0f;
         // A floor of 0.05 s avoids dividing by zero; a duration of 0 fades in over about three
         // frames at 60 fps.
-        float fadeOutInDur = Mathf.Max(0.05f, fadeInDuration);
-        while (timer < fadeOutInDur)
+        float fadeInDur = Mathf.Max(0.05f, fadeInDuration);
+        while (timer < fadeInDur)
         {
             // The column may be destroyed from elsewhere; the coroutine stops then, without
             // touching it.
             if (lightInstance == null) yield break;
 
             timer += Time.deltaTime;
-            float t = Mathf.Clamp01(timer / fadeOutInDur);
+            float t = Mathf.Clamp01(timer / fadeInDur);
             float currentCore = Mathf.Lerp(0f, targetCoreOpacity, t);
             float currentEdge = Mathf.Lerp(0f, targetEdgeOpacity, t);
 
