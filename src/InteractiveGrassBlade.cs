@@ -73,8 +73,8 @@ public class InteractiveGrassBlade : MonoBehaviour
 
         Vector3 s = transform.lossyScale;
         // Absolute values clamped to 0.001 avoid dividing by zero or by a negative scale.
-        float invScaleX = Mathf.Max(0.001f, Mathf.Abs(s.x));
-        float invScaleZ = Mathf.Max(0.001f, Mathf.Abs(s.z));
+        float absScaleX = Mathf.Max(0.001f, Mathf.Abs(s.x));
+        float absScaleZ = Mathf.Max(0.001f, Mathf.Abs(s.z));
 
         // Transformer le vent mondial en vecteur local de la brin (rotation, scale, tilt normal du sol)
         Vector3 worldWind = new Vector3(windX, 0f, windZ);
@@ -83,9 +83,9 @@ public class InteractiveGrassBlade : MonoBehaviour
         Vector3 localWind = transform.InverseTransformDirection(worldWind);
 
         // Mise à l'échelle pour compenser les proportions non-uniformes
-        float dx_local = localWind.x / invScaleX;
+        float dx_local = localWind.x / absScaleX;
         // A Z-up blade stands through a -90° X rotation, so the world Z wind lands on its local Y.
-        float dz_local = _heightAxisIsZ ? localWind.y / Mathf.Max(0.001f, Mathf.Abs(s.y)) : localWind.z / invScaleZ;
+        float dz_local = _heightAxisIsZ ? localWind.y / Mathf.Max(0.001f, Mathf.Abs(s.y)) : localWind.z / absScaleZ;
 
         for (int i = 0; i < _baseVertices.Length; i++)
         {
