@@ -130,7 +130,7 @@ public class GrassPatch : MonoBehaviour
             Bounds b = originalMesh.bounds;
             float minH = b.min.y;
             // The height span is clamped to 0.001 so a flat mesh does not divide by zero.
-            float maxH = Mathf.Max(0.001f, b.max.y - b.min.y);
+            float heightSpan = Mathf.Max(0.001f, b.max.y - b.min.y);
             Vector3 parentPos = transform.position;
 
             for (int i = 0; i < _baseVertices.Length; i++)
@@ -138,7 +138,7 @@ public class GrassPatch : MonoBehaviour
                 Vector3 localP = _baseVertices[i];
                 // For example, with bounds y from 0 to 2, a vertex at y = 1 gets t = 0.5, and with
                 // bendExponent 1.8 its weight is about 0.29.
-                float t = Mathf.Clamp01((localP.y - minH) / maxH);
+                float t = Mathf.Clamp01((localP.y - minH) / heightSpan);
                 _vertexWindData[i] = new VertexWindData
                 {
                     worldPosXZ = new Vector2(parentPos.x + localP.x, parentPos.z + localP.z),
@@ -177,19 +177,19 @@ public class GrassPatch : MonoBehaviour
                 continue;
             }
 
-            float offset = 0.4f;
+            float noiseScale = 0.4f;
             // Time is added to a different noise axis for X and Z, so the two sway components
             // drift independently. Remapping (n - 0.5) * 2 puts each in roughly -1..1.
-            float noiseX = (Mathf.PerlinNoise((data.worldPosXZ.x * offset) + time, data.worldPosXZ.y * offset) - 0.5f) * 2f;
-            float noiseZ = (Mathf.PerlinNoise(data.worldPosXZ.x * offset, (data.worldPosXZ.y * offset) + time) - 0.5f) * 2f;
+            float noiseX = (Mathf.PerlinNoise((data.worldPosXZ.x * noiseScale) + time, data.worldPosXZ.y * noiseScale) - 0.5f) * 2f;
+            float noiseZ = (Mathf.PerlinNoise(data.worldPosXZ.x * noiseScale, (data.worldPosXZ.y * noiseScale) + time) - 0.5f) * 2f;
 
             // The offset is applied in the patch's local space. With windStrength 0.015, a tip
             // with weight 1 moves at most about 1.5 cm.
             float dx = noiseX * windStrength * h;
             float dz = noiseZ * windStrength * h;
 
-            Vector3 base_p = _baseVertices[i];
-            _currentVertices[i] = new Vector3(base_p.x + dx, base_p.y, base_p.z + dz);
+            Vector3 baseP = _baseVertices[i];
+            _currentVertices[i] = new Vector3(baseP.x + dx, baseP.y, baseP.z + dz);
         }
 
         _deformedMesh.vertices = _currentVertices;
