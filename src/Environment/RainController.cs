@@ -500,7 +500,7 @@ namespace Environment
             // Steady-state count is rate x lifetime, so the rate is capped at 95% of pool /
             // lifetime; Medium with 0.9 s allows about 844 per second, and the 0.1 s floor avoids
             // dividing by zero.
-            float safeRain = Mathf.Min(desiredRain, ((float)p.maxParticles) / Mathf.Max(0.1f, rainLifetime) * 0.95f);
+            float safeRain = Mathf.Min(desiredRain, p.maxParticles / Mathf.Max(0.1f, rainLifetime) * 0.95f);
             rainEmit.rateOverTime = safeRain;
         }
 
