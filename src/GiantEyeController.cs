@@ -814,8 +814,8 @@ public class GiantEyeController : MonoBehaviour
         // Reading Renderer.materials gives this renderer its own material instances, so in this
         // branch edits never reach the shared asset. Property blocks are used only when neither
         // option asks for per-material edits.
-        bool usingSharedMaterials = useRuntimeMaterialInstance || (useEmissionIntensity && forceEnableEmissionKeyword);
-        if (usingSharedMaterials)
+        bool usingMaterialInstances = useRuntimeMaterialInstance || (useEmissionIntensity && forceEnableEmissionKeyword);
+        if (usingMaterialInstances)
         {
             Material[] materials = targetRenderer.materials;
             foreach (Material mat in materials)
