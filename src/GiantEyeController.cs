@@ -475,8 +475,7 @@ public class GiantEyeController : MonoBehaviour
                 upperEyelidTransform.localPosition = Vector3.LerpUnclamped(upperStartPos, upperTargetPos, t);
             }
 
-            bool shouldUseRotation = ShouldUseEyelidRotation(true);
-            if (shouldUseRotation)
+            if (ShouldUseEyelidRotation(true))
             {
                 upperEyelidTransform.localRotation = Quaternion.SlerpUnclamped(upperStartRot, upperTargetRot, t);
             }
@@ -489,8 +488,7 @@ public class GiantEyeController : MonoBehaviour
                 lowerEyelidTransform.localPosition = Vector3.LerpUnclamped(lowerStartPos, lowerTargetPos, t);
             }
 
-            bool shouldUseRotation = ShouldUseEyelidRotation(false);
-            if (shouldUseRotation)
+            if (ShouldUseEyelidRotation(false))
             {
                 lowerEyelidTransform.localRotation = Quaternion.SlerpUnclamped(lowerStartRot, lowerTargetRot, t);
             }
@@ -668,8 +666,7 @@ public class GiantEyeController : MonoBehaviour
         // current, already-rotated pose. Using eyePivot.rotation here would feed the look rotation
         // back into itself.
         Vector3 parentLocalDirection = Quaternion.Inverse(eyePivot.parent != null ? eyePivot.parent.rotation : Quaternion.identity) * worldDirection.normalized;
-        Quaternion baseLocalRotation = _eyeInitialLocalRotation;
-        Quaternion inverseBase = Quaternion.Inverse(baseLocalRotation);
+        Quaternion inverseBase = Quaternion.Inverse(_eyeInitialLocalRotation);
         Vector3 localDirection = inverseBase * parentLocalDirection;
 
         // Yaw is measured around local Y from +Z, and pitch is negated because a positive X euler
