@@ -8,7 +8,7 @@ namespace VallaRel.DreamFood
     /// CRÉATION DANS L'INSPECTOR :
     ///   Clic droit dans Project → Create → VallaRel → Dream Food.
     ///
-    /// Un même asset peut être réutilisé par plusieurs prefabs DreamFoodController.
+    /// Un même asset peut être réutilisé par plusieurs prefabs DreamFood.
     /// Les valeurs numériques (montants, durées, multiplicateurs) sont toutes
     /// modifiables ici, sans toucher au code ni aux prefabs.
     /// </summary>

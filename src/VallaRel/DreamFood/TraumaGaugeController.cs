@@ -4,7 +4,7 @@ namespace VallaRel.DreamFood
 {
     /// <summary>
     /// Branche la jauge de peur réelle du jeu (TraumaManager) sur l'interface
-    /// ITraumaGauge consommée par DreamFoodController.
+    /// ITraumaGauge consommée par DreamFoodEffects.
     ///
     /// N'altère pas TraumaManager : toutes les opérations passent par son API
     /// publique (currentTrauma, maxTrauma, traumaSlider). En l'absence de
