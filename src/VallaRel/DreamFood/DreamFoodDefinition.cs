@@ -32,15 +32,15 @@ namespace VallaRel.DreamFood
         // =====================================================================
         // RÉDUCTION DE PEUR (valeurs fixes et pourcentage)
         // =====================================================================
+        /// <summary>
+        /// Min(0) only stops negatives in the Inspector; a value of 0 still reaches the effects
+        /// code, which then refuses the dream with a warning.
+        /// </summary>
         [Header("Réduire la peur fixe (type ReduceFear)")]
         [Tooltip("Quantité retirée à la valeur ACTUELLE de la jauge (0 à 1).")]
         [Min(0f)]
         [SerializeField] private float fearReductionAmount = 0.2f;
 
-        /// <summary>
-        /// Min(0) only stops negatives in the Inspector; a value of 0 still reaches the effects
-        /// code, which then refuses the dream with a warning.
-        /// </summary>
         [Header("Réduire la peur en % (type ReduceFearPercentage)")]
         [Tooltip("Pourcentage de réduction de la peur actuelle (ex: 0.50 = réduit la peur de 50%, divise par deux).")]
         [Range(0f, 1f)]
