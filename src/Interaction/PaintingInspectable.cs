@@ -228,14 +228,14 @@ namespace Interaction
             // 0.05 m extent floor keeps a degenerate box from pulling the camera onto the focus.
             float tanVert = Mathf.Tan(Mathf.Max(1f, fovDeg) * 0.5f * Mathf.Deg2Rad);
             float tanHorz = tanVert * aspect;
-            float distV = Mathf.Max(Mathf.Max(0.05f, maxUp) / Mathf.Max(0.01f, tanVert),
-                                    Mathf.Max(0.05f, maxRight) / Mathf.Max(0.01f, tanHorz));
-            distV *= Mathf.Clamp(fitViewMargin, 0.4f, 2.5f);
+            float distance = Mathf.Max(Mathf.Max(0.05f, maxUp) / Mathf.Max(0.01f, tanVert),
+                                       Mathf.Max(0.05f, maxRight) / Mathf.Max(0.01f, tanHorz));
+            distance *= Mathf.Clamp(fitViewMargin, 0.4f, 2.5f);
             // The cap is floored at MinCameraDistance, so a tiny non-zero cap cannot go below the
             // final clamp.
             if (fitViewMaxDistance > 0f)
-                distV = Mathf.Min(distV, Mathf.Max(MinCameraDistance, fitViewMaxDistance));
-            return Mathf.Clamp(distV, MinCameraDistance, MaxCameraDistance);
+                distance = Mathf.Min(distance, Mathf.Max(MinCameraDistance, fitViewMaxDistance));
+            return Mathf.Clamp(distance, MinCameraDistance, MaxCameraDistance);
         }
 
         /// <summary>Painting face normal BEFORE Flip View Normal. Finds the mesh's thin axis.</summary>
