@@ -1090,16 +1090,16 @@ public class TraumaManager : MonoBehaviour
             eyePixelationSmoothTime);
 
         // --- PIXELLISATION QUANTIFIÉE ---
-        // Plutôt que de laisser pPot (float) varier à chaque frame -> recréation de la RenderTexture
+        // Plutôt que de laisser pixelLevel (float) varier à chaque frame -> recréation de la RenderTexture
         // potentiellement des centaines de fois/s -> on quantifie en paliers discrets.
-        float pPotRaw = Mathf.Clamp01(normalizedT + _eyePixelationBoostCurrent);
+        float pixelLevelRaw = Mathf.Clamp01(normalizedT + _eyePixelationBoostCurrent);
         // Quantised into pixelationSteps levels so the RenderTexture is only rebuilt when a step
         // boundary is crossed. With steps 24, coefficient 1 and raw 0.5, this gives floor(12)/24 =
         // 0.5, and width = lerp(1920, 192, 0.5) = 1056.
-        float pPot = Mathf.Floor(Mathf.Pow(pPotRaw, pixelationCoefficient) * pixelationSteps) / pixelationSteps;
+        float pixelLevel = Mathf.Floor(Mathf.Pow(pixelLevelRaw, pixelationCoefficient) * pixelationSteps) / pixelationSteps;
 
-        int targetWidth = Mathf.RoundToInt(Mathf.Lerp(baseWidth, minWidth, pPot));
-        int targetHeight = Mathf.RoundToInt(Mathf.Lerp(baseHeight, minHeight, pPot));
+        int targetWidth = Mathf.RoundToInt(Mathf.Lerp(baseWidth, minWidth, pixelLevel));
+        int targetHeight = Mathf.RoundToInt(Mathf.Lerp(baseHeight, minHeight, pixelLevel));
 
         // Clamping assumes minWidth <= baseWidth and minHeight <= baseHeight. If they are
         // inverted, Mathf.Clamp pins the result to the min argument.
