@@ -338,8 +338,7 @@ public class EyeBlinker : MonoBehaviour
         _detectionOpen = Mathf.SmoothDamp(_detectionOpen, detectionCible, ref _detectionOpenVel, 0.15f);
 
         // Paupières : base = clignement organique, gated par la détection (0 = bridé fermé, 1 = clignement libre)
-        float angleT = Mathf.Lerp(1f, _blinkValue, _detectionOpen);
-        ApplyEyelids(angleT);
+        ApplyEyelids(Mathf.Lerp(1f, _blinkValue, _detectionOpen));
 
         if (centreOeilViseur != null)
         {
