@@ -352,15 +352,15 @@ public class EyeBlinker : MonoBehaviour
     {
         // L'œil "scrute le joueur" quand : ouvert (pas de clignement), pas décoratif,
         // joueur détecté, et à portée (hystérésis).
-        bool growing = _detectionOpen > 0.5f && !isEyeClosed;
+        bool isOpen = _detectionOpen > 0.5f && !isEyeClosed;
         bool playerInFrontReady = !requiresPlayerInFrontToOpen || _isPlayerDetected;
-        bool nouveauCouverage = !isDecorativeOrBodyEye && growing && isInViewRange && playerInFrontReady;
+        bool watchingNow = !isDecorativeOrBodyEye && isOpen && isInViewRange && playerInFrontReady;
 
         // Notifies only on a change of state, plus once at the start so the manager learns the
         // initial false before any change.
-        if (nouveauCouverage != isCurrentlyWatching || !registeredWithTraumaManager)
+        if (watchingNow != isCurrentlyWatching || !registeredWithTraumaManager)
         {
-            isCurrentlyWatching = nouveauCouverage;
+            isCurrentlyWatching = watchingNow;
 
             // If the manager is missing, registeredWithTraumaManager stays false, so the call is
             // retried every frame until an instance exists.
@@ -447,23 +447,23 @@ public class EyeBlinker : MonoBehaviour
     {
         Vector3 directionVersJoueur = targetPosition - centreOeilViseur.position;
         // This is the squared distance; the tremor below takes its square root.
-        float distance = directionVersJoueur.sqrMagnitude;
+        float sqrDistance = directionVersJoueur.sqrMagnitude;
         float seuilDistance = distanceDeVue * distanceDeVue;
         // Out-of-range hysteresis of 15% on distanceDeVue; compared squared to avoid a square
         // root. With 15 the pupil starts following under 15 and stops past 17.25.
         float seuilDistanceLarge = (distanceDeVue * 1.15f) * (distanceDeVue * 1.15f);
 
-        if (!isInViewRange && distance < seuilDistance)
+        if (!isInViewRange && sqrDistance < seuilDistance)
         {
             isInViewRange = true;
         }
-        else if (isInViewRange && distance > seuilDistanceLarge)
+        else if (isInViewRange && sqrDistance > seuilDistanceLarge)
         {
             isInViewRange = false;
         }
 
         // La pupille ne réagit que si l'œil est (au moins partiellement) ouvert
-        bool growing = _detectionOpen > 0.01f;
+        bool isOpen = _detectionOpen > 0.01f;
 
         // Direction en espace LOCAL du viseur. On vise un point (pas une direction infinie)
         // pour que le calcul reste bien posé même quand le joueur passe derrière. La convention
@@ -476,7 +476,7 @@ public class EyeBlinker : MonoBehaviour
             ? parentTransform.InverseTransformPoint(targetPosition).normalized
             : LocalDirFromWorld(directionVersJoueur).normalized;
 
-        if (eyeMode == EyeMode.MadEye && isInViewRange && growing)
+        if (eyeMode == EyeMode.MadEye && isInViewRange && isOpen)
         {
             float reactSpeed = MadReactSpeed();
             Quaternion looked = ComputeMadRotation(dirLocalToPlayer);
@@ -485,7 +485,7 @@ public class EyeBlinker : MonoBehaviour
                 looked,
                 1f - Mathf.Exp(-reactSpeed * Time.deltaTime));
         }
-        else if ((eyeMode == EyeMode.Normal || eyeMode == EyeMode.Whisperer) && isInViewRange && growing)
+        else if ((eyeMode == EyeMode.Normal || eyeMode == EyeMode.Whisperer) && isInViewRange && isOpen)
         {
             // Normal : suit les déplacements du joueur, sans folie.
             // Whisperer : utilise le même suivi calme, mais ajoute un tremblement à l'orientation
@@ -501,7 +501,7 @@ public class EyeBlinker : MonoBehaviour
                     _whispererFollowLocalRot, cibleLocale,
                     Time.deltaTime * vitesseSuivi);
 
-                Quaternion tremor = ComputeWhispererTremor(Mathf.Sqrt(distance));
+                Quaternion tremor = ComputeWhispererTremor(Mathf.Sqrt(sqrDistance));
                 centreOeilViseur.localRotation = _whispererFollowLocalRot * tremor;
             }
             else
