@@ -741,8 +741,8 @@ public class EyeBlinker : MonoBehaviour
         // yaw = atan2(dir.y, dir.x) * rad2deg + 180
         float yaw = Mathf.Atan2(dirLocale.y, dirLocale.x) * Mathf.Rad2Deg + 180f;
         // pitch = atan2(dir.z, longueur horizontale) * rad2deg
-        float horizSquared = Mathf.Sqrt(dirLocale.x * dirLocale.x + dirLocale.y * dirLocale.y);
-        float pitch = Mathf.Atan2(dirLocale.z, horizSquared) * Mathf.Rad2Deg;
+        float horizLength = Mathf.Sqrt(dirLocale.x * dirLocale.x + dirLocale.y * dirLocale.y);
+        float pitch = Mathf.Atan2(dirLocale.z, horizLength) * Mathf.Rad2Deg;
         // The Euler order (0, pitch, yaw) must stay the same as in ComputeWhispererTremor and the
         // rotation built in ComputeCrazyRotation.
         return Quaternion.Euler(0f, pitch, yaw);
@@ -781,11 +781,11 @@ public class EyeBlinker : MonoBehaviour
         if (amp <= 0.0001f) return Quaternion.identity;
 
         // A negative frequency is treated as 0, which freezes the tremor on a fixed offset.
-        float t = Mathf.Max(0f, whispererTremorFrequency);
-        float yawOff = (Mathf.PerlinNoise(_seedYaw + 91f, Time.time * t) - 0.5f) * 2f * amp;
+        float frequency = Mathf.Max(0f, whispererTremorFrequency);
+        float yawOff = (Mathf.PerlinNoise(_seedYaw + 91f, Time.time * frequency) - 0.5f) * 2f * amp;
         // The factor 1.13 gives pitch a different rhythm from yaw so the tremor does not trace a
         // diagonal line.
-        float pitchOff = (Mathf.PerlinNoise(_seedPitch + 91f, Time.time * t * 1.13f) - 0.5f) * 2f * amp;
+        float pitchOff = (Mathf.PerlinNoise(_seedPitch + 91f, Time.time * frequency * 1.13f) - 0.5f) * 2f * amp;
 
         return Quaternion.Euler(0f, pitchOff, yawOff); // même ordre Euler que ComputeLocalLookRotation
     }
