@@ -335,7 +335,7 @@ public class IntroManager : MonoBehaviour
         // Interception des touches Espace / Entrée / E / Clic pour passer l'intro
         if (_isIntroPlaying && allowSkip)
         {
-            bool spacePressed = false;
+            bool skipPressed = false;
 
             // Système d'Entrée nouveau (Input System package)
             Keyboard kb = Keyboard.current;
@@ -345,12 +345,12 @@ public class IntroManager : MonoBehaviour
                 // Input class below.
                 if (kb.spaceKey.wasPressedThisFrame || kb.enterKey.wasPressedThisFrame || kb.eKey.wasPressedThisFrame)
                 {
-                    spacePressed = true;
+                    skipPressed = true;
                 }
             }
 
             // Sécurité: vérification de l'ancien Input class si présent
-            if (!spacePressed)
+            if (!skipPressed)
             {
                 // The legacy Input class throws when the project uses only the Input System, so
                 // the exception is swallowed and only the keys above count.
@@ -358,13 +358,13 @@ public class IntroManager : MonoBehaviour
                 {
                     if (Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.E) || Input.GetMouseButtonDown(0))
                     {
-                        spacePressed = true;
+                        skipPressed = true;
                     }
                 }
                 catch { }
             }
 
-            if (spacePressed)
+            if (skipPressed)
             {
                 _skipRequested = true;
             }
