@@ -396,14 +396,14 @@ public class IntroManager : MonoBehaviour
         }
 
         // PHASE 0 : ÉCHAUFFEMENT NOIR ABSOLU (2s par défaut)
-        float initTimer = 0f;
+        float waitTimer = 0f;
         if (initialBlackDelay > 0f)
         {
             // Uses scaled time here while the typewriter waits use realtime. With timeScale at 0,
             // these waits never end unless a skip is requested.
-            while (initTimer < initialBlackDelay && !_skipRequested)
+            while (waitTimer < initialBlackDelay && !_skipRequested)
             {
-                initTimer += Time.deltaTime;
+                waitTimer += Time.deltaTime;
                 yield return null;
             }
         }
@@ -442,10 +442,10 @@ public class IntroManager : MonoBehaviour
                 if (_skipRequested) break;
 
                 // Tenue à l'écran une fois totalement écrit
-                initTimer = 0f;
-                while (initTimer < lineHoldDuration && !_skipRequested)
+                waitTimer = 0f;
+                while (waitTimer < lineHoldDuration && !_skipRequested)
                 {
-                    initTimer += Time.deltaTime;
+                    waitTimer += Time.deltaTime;
                     yield return null;
                 }
 
@@ -471,10 +471,10 @@ public class IntroManager : MonoBehaviour
         // PHASE 3 : ATTENTE FINAL DES 2 SECONDES DE NOIR ABSOLU AVANT LA FIN
         if (finalBlackDelay > 0f && !_skipRequested)
         {
-            initTimer = 0f;
-            while (initTimer < finalBlackDelay && !_skipRequested)
+            waitTimer = 0f;
+            while (waitTimer < finalBlackDelay && !_skipRequested)
             {
-                initTimer += Time.deltaTime;
+                waitTimer += Time.deltaTime;
                 yield return null; // Son déjà en train de monter !
             }
         }
