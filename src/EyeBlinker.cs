@@ -338,8 +338,7 @@ public class EyeBlinker : MonoBehaviour
         _detectionOpen = Mathf.SmoothDamp(_detectionOpen, detectionCible, ref _detectionOpenVel, 0.15f);
 
         // Paupières : base = clignement organique, gated par la détection (0 = bridé fermé, 1 = clignement libre)
-        float angleT = Mathf.Lerp(1f, _blinkValue, _detectionOpen);
-        ApplyEyelids(angleT);
+        ApplyEyelids(Mathf.Lerp(1f, _blinkValue, _detectionOpen));
 
         if (centreOeilViseur != null)
         {
@@ -353,15 +352,15 @@ public class EyeBlinker : MonoBehaviour
     {
         // L'œil "scrute le joueur" quand : ouvert (pas de clignement), pas décoratif,
         // joueur détecté, et à portée (hystérésis).
-        bool growing = _detectionOpen > 0.5f && !isEyeClosed;
+        bool isOpen = _detectionOpen > 0.5f && !isEyeClosed;
         bool playerInFrontReady = !requiresPlayerInFrontToOpen || _isPlayerDetected;
-        bool nouveauCouverage = !isDecorativeOrBodyEye && growing && isInViewRange && playerInFrontReady;
+        bool watchingNow = !isDecorativeOrBodyEye && isOpen && isInViewRange && playerInFrontReady;
 
         // Notifies only on a change of state, plus once at the start so the manager learns the
         // initial false before any change.
-        if (nouveauCouverage != isCurrentlyWatching || !registeredWithTraumaManager)
+        if (watchingNow != isCurrentlyWatching || !registeredWithTraumaManager)
         {
-            isCurrentlyWatching = nouveauCouverage;
+            isCurrentlyWatching = watchingNow;
 
             // If the manager is missing, registeredWithTraumaManager stays false, so the call is
             // retried every frame until an instance exists.
@@ -448,23 +447,23 @@ public class EyeBlinker : MonoBehaviour
     {
         Vector3 directionVersJoueur = targetPosition - centreOeilViseur.position;
         // This is the squared distance; the tremor below takes its square root.
-        float distance = directionVersJoueur.sqrMagnitude;
+        float sqrDistance = directionVersJoueur.sqrMagnitude;
         float seuilDistance = distanceDeVue * distanceDeVue;
         // Out-of-range hysteresis of 15% on distanceDeVue; compared squared to avoid a square
         // root. With 15 the pupil starts following under 15 and stops past 17.25.
         float seuilDistanceLarge = (distanceDeVue * 1.15f) * (distanceDeVue * 1.15f);
 
-        if (!isInViewRange && distance < seuilDistance)
+        if (!isInViewRange && sqrDistance < seuilDistance)
         {
             isInViewRange = true;
         }
-        else if (isInViewRange && distance > seuilDistanceLarge)
+        else if (isInViewRange && sqrDistance > seuilDistanceLarge)
         {
             isInViewRange = false;
         }
 
         // La pupille ne réagit que si l'œil est (au moins partiellement) ouvert
-        bool growing = _detectionOpen > 0.01f;
+        bool isOpen = _detectionOpen > 0.01f;
 
         // Direction en espace LOCAL du viseur. On vise un point (pas une direction infinie)
         // pour que le calcul reste bien posé même quand le joueur passe derrière. La convention
@@ -477,7 +476,7 @@ public class EyeBlinker : MonoBehaviour
             ? parentTransform.InverseTransformPoint(targetPosition).normalized
             : LocalDirFromWorld(directionVersJoueur).normalized;
 
-        if (eyeMode == EyeMode.MadEye && isInViewRange && growing)
+        if (eyeMode == EyeMode.MadEye && isInViewRange && isOpen)
         {
             float reactSpeed = MadReactSpeed();
             Quaternion looked = ComputeMadRotation(dirLocalToPlayer);
@@ -486,7 +485,7 @@ public class EyeBlinker : MonoBehaviour
                 looked,
                 1f - Mathf.Exp(-reactSpeed * Time.deltaTime));
         }
-        else if ((eyeMode == EyeMode.Normal || eyeMode == EyeMode.Whisperer) && isInViewRange && growing)
+        else if ((eyeMode == EyeMode.Normal || eyeMode == EyeMode.Whisperer) && isInViewRange && isOpen)
         {
             // Normal : suit les déplacements du joueur, sans folie.
             // Whisperer : utilise le même suivi calme, mais ajoute un tremblement à l'orientation
@@ -502,7 +501,7 @@ public class EyeBlinker : MonoBehaviour
                     _whispererFollowLocalRot, cibleLocale,
                     Time.deltaTime * vitesseSuivi);
 
-                Quaternion tremor = ComputeWhispererTremor(Mathf.Sqrt(distance));
+                Quaternion tremor = ComputeWhispererTremor(Mathf.Sqrt(sqrDistance));
                 centreOeilViseur.localRotation = _whispererFollowLocalRot * tremor;
             }
             else
@@ -742,8 +741,8 @@ public class EyeBlinker : MonoBehaviour
         // yaw = atan2(dir.y, dir.x) * rad2deg + 180
         float yaw = Mathf.Atan2(dirLocale.y, dirLocale.x) * Mathf.Rad2Deg + 180f;
         // pitch = atan2(dir.z, longueur horizontale) * rad2deg
-        float horizSquared = Mathf.Sqrt(dirLocale.x * dirLocale.x + dirLocale.y * dirLocale.y);
-        float pitch = Mathf.Atan2(dirLocale.z, horizSquared) * Mathf.Rad2Deg;
+        float horizLength = Mathf.Sqrt(dirLocale.x * dirLocale.x + dirLocale.y * dirLocale.y);
+        float pitch = Mathf.Atan2(dirLocale.z, horizLength) * Mathf.Rad2Deg;
         // The Euler order (0, pitch, yaw) must stay the same as in ComputeWhispererTremor and the
         // rotation built in ComputeCrazyRotation.
         return Quaternion.Euler(0f, pitch, yaw);
@@ -782,11 +781,11 @@ public class EyeBlinker : MonoBehaviour
         if (amp <= 0.0001f) return Quaternion.identity;
 
         // A negative frequency is treated as 0, which freezes the tremor on a fixed offset.
-        float t = Mathf.Max(0f, whispererTremorFrequency);
-        float yawOff = (Mathf.PerlinNoise(_seedYaw + 91f, Time.time * t) - 0.5f) * 2f * amp;
+        float frequency = Mathf.Max(0f, whispererTremorFrequency);
+        float yawOff = (Mathf.PerlinNoise(_seedYaw + 91f, Time.time * frequency) - 0.5f) * 2f * amp;
         // The factor 1.13 gives pitch a different rhythm from yaw so the tremor does not trace a
         // diagonal line.
-        float pitchOff = (Mathf.PerlinNoise(_seedPitch + 91f, Time.time * t * 1.13f) - 0.5f) * 2f * amp;
+        float pitchOff = (Mathf.PerlinNoise(_seedPitch + 91f, Time.time * frequency * 1.13f) - 0.5f) * 2f * amp;
 
         return Quaternion.Euler(0f, pitchOff, yawOff); // même ordre Euler que ComputeLocalLookRotation
     }
